@@ -1,0 +1,80 @@
+using KKMCommon.Models;
+using NLog;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
+namespace KKMLib.Logic
+{
+    /// <summary>
+    /// One worker thread per printer id runs that printer's queued jobs in FIFO order. The thread
+    /// exits when its queue empties and is restarted by the next AddTask.
+    /// </summary>
+    public static class TaskQueue
+    {
+        static Dictionary<string, Thread> _Threads = new Dictionary<string, Thread>();
+        static Dictionary<string, Queue<Func<bool>>> _Tasks = new Dictionary<string, Queue<Func<bool>>>();
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
+        public static int AllQueuesSize
+        {
+            get
+            {
+                lock (_Tasks)
+                {
+                    // Counts pending jobs in all queues. Jobs that are currently running are not
+                    // counted.
+                    return _Tasks.Sum(o => o.Value.Count);
+                }
+            }
+        }
+
+        public static void AddTask(string threadId, Func<bool> task)
+        {
+            LoggerModel.Create(LogLevel.Debug, $"Задача очереди сообщений - добавлена задача в поток (принтера): {threadId}");
+            lock (_Tasks)
+            {
+                if (!_Tasks.ContainsKey(threadId))
+                    _Tasks[threadId] = new Queue<Func<bool>>();
+                 _Tasks[threadId].Enqueue(task);
+            }
+
+            lock (_Threads)
+            {
+                // The thread is restarted when it is dead. A worker that has just found its queue
+                // empty but is still alive can miss a new task until the next AddTask.
+                if (!_Threads.ContainsKey(threadId) || !_Threads[threadId].IsAlive)
+                {
+                    _Threads[threadId] = new Thread(WorkThread);
+                    _Threads[threadId].Start(_Tasks[threadId]);
+                }
+            }
+        }
+
+        private static void WorkThread(object __tasks)
+        {
+            LoggerModel.Create(LogLevel.Debug, $"Задача очереди сообщений - запуск потока");
+            Queue<Func<bool>> _task = (Queue<Func<bool>>)__tasks;
+            Func<bool> task;
+            while ((task = GetTask(_task)) != null)
+            {
+                // The bool result is ignored, and an exception thrown by a job ends this worker
+                // thread.
+                task();
+            }
+            LoggerModel.Create(LogLevel.Debug, $"Задача очереди сообщений - остановка потока");
+        }
+
+        static Func<bool> GetTask(Queue<Func<bool>> tasks)
+        {
+            // Locks on _Tasks, the same lock AddTask uses, so dequeue and enqueue never overlap.
+            lock (_Tasks)
+            {
+                if (tasks.Count > 0)
+                    return tasks.Dequeue();
+                return null;
+            }
+        }
+    }
+}
