@@ -2,6 +2,12 @@ using Microsoft.OpenApi.Models;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json;
 using System.Reflection;
+using KKMLib;
+using KKMLib.Logic;
+using NLog;
+
+// KKMLib and KKMCommon log through NLog (LoggerModel); their entries go to the console.
+LogManager.Setup().LoadConfiguration(c => c.ForLogger().FilterMinLevel(NLog.LogLevel.Debug).WriteToConsole());
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -21,6 +27,16 @@ builder.Services.AddControllers().AddNewtonsoftJson(options =>
 });
 
 builder.Services.AddEndpointsApiExplorer();
+
+// One device manager for the program; the controllers get it by constructor injection. It is
+// created after the settings are bound (below, once the app is built).
+builder.Services.AddSingleton(_ =>
+{
+    var deviceManager = new DeviceManager();
+    deviceManager.Init();
+    deviceManager.SetAgent(new Agent());
+    return deviceManager;
+});
 
 builder.Services.AddSwaggerGen(c =>
 {
@@ -53,6 +69,12 @@ builder.Services.AddSwaggerGen(c =>
 
 var app = builder.Build();
 
+// The library reads its settings from AppSettings.GlobalParameters; they must be there before
+// DeviceManager is created.
+app.Configuration.GetSection("GlobalParameters").Bind(AppSettings.GlobalParameters);
+AppSettings.QueueNotifyHandler = text => app.Logger.LogWarning("Уведомление: {Text}", text);
+app.Services.GetRequiredService<DeviceManager>();
+
 // Must come before UseRouting so that /api-kkm is stripped from the path before routes are
 // matched.
 app.UsePathBase("/api-kkm");
@@ -81,3 +103,5 @@ app.MapControllers();
 
 
 app.Run();
+
+public partial class Program { }

@@ -112,8 +112,8 @@ namespace KKMLib.KKM
             if (hasMail)
                 _Atol.setParam(1008, email);
 
-            // Any check type other than FiscalCheck opens receipt type 2.
-            int receiptType = (checkType == CheckType.FiscalCheck) ? 1 : 2;
+            // A sale (Income) opens receipt type 1, a return opens receipt type 2.
+            int receiptType = (checkType == CheckType.Income) ? 1 : 2;
             _Atol.setParam(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, receiptType);
 
             ExecuteCommand(a => a.openReceipt(), "open check");

@@ -214,5 +214,35 @@ namespace KKMLib.KKM
         {
             _Driver.PrintQrCode(qr);
         }
+
+        public void PrintCheckMultiline(string text, string qr, string footer)
+        {
+            OpenCheck(null);
+            PrintTextMultiline(text);
+            if (!string.IsNullOrEmpty(qr))
+            {
+                PrintQrCode(qr);
+            }
+            if (!string.IsNullOrEmpty(footer))
+            {
+                PrintTextMultiline(footer);
+            }
+            CloseCheck(null);
+        }
+
+        public void PrintTextMultiline(string text, KKmPrintStringAlign align = KKmPrintStringAlign.Left)
+        {
+            foreach (var line in (text ?? "").Replace("\r", "").Split('\n'))
+            {
+                PrintString(line, align);
+            }
+        }
+
+        public void PrintCheckMultilineTemplate<T>(Printer.TemplateValues values, T template)
+        {
+            OpenCheck(null);
+            PrintTextMultiline(Printer.TemplateHelper.FillTemplate(values, template));
+            CloseCheck(null);
+        }
     }
 }

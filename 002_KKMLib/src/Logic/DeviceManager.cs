@@ -45,6 +45,8 @@ namespace KKMLib.Logic
             // The payment device is chosen here from the settings; an unknown type throws, so the
             // manager cannot be built without a valid terminal setting.
             UpdatePaymentDevice();
+            // The service documents tell the number and the tail of the receipt printed last.
+            CheckPrintComplete += ServiceCheckPrinter.CheckPrinted;
             PaymentDevice.ReinitializationRequired += (o, e) =>
             {
                 RestartApp?.Invoke(o, e);
@@ -619,9 +621,8 @@ namespace KKMLib.Logic
 
         public void PrintKkmReport(bool closeSession, string cashierName)
         {
-            // The cashier name is not passed on; the report is printed with null.
             lock (_kkmLock)
-                KKM.PrintReport(closeSession, null);
+                KKM.PrintReport(closeSession, cashierName);
         }
 
         public void OpenDrawer()

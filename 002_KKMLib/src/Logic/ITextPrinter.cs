@@ -70,5 +70,19 @@ namespace KKMLib.Logic
         /// Prints the given text encoded as a QR code on the receipt.
         /// </summary>
         void PrintQrCode(string qr);
+
+        /// <summary>
+        /// Prints a whole non-fiscal check: each line of the text, the QR code and the footer when
+        /// they are given; the check is closed and cut.
+        /// </summary>
+        void PrintCheckMultiline(string text, string qr, string footer);
+        /// <summary>
+        /// Prints each line of the text inside the check that is open.
+        /// </summary>
+        void PrintTextMultiline(string text, KKmPrintStringAlign align = KKmPrintStringAlign.Left);
+        /// <summary>
+        /// Prints the template's lines with the values put in, as one non-fiscal check.
+        /// </summary>
+        void PrintCheckMultilineTemplate<T>(Printer.TemplateValues values, T template);
     }
 }

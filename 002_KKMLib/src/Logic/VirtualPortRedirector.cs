@@ -12,7 +12,7 @@ namespace KKMLib.Logic
     /// transfer) talks to the device at a time. Others queue their bytes until it completes, which
     /// the 1-second timer decides.
     /// </summary>
-    class VirtualPortRedirector
+    public class VirtualPortRedirector
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 

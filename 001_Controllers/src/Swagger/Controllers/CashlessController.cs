@@ -1,5 +1,8 @@
 using KKMCommon.Messages;
+using KKMCommon.Models;
+using KKMLib.Logic;
 using KKMLib.Logic.HttpServer;
+using KKMLib.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.ComponentModel;
 
@@ -14,6 +17,15 @@ namespace Swagger.Controllers;
 [Route("cashless")]
 public class CashlessController : ControllerBase
 {
+    // Card operations run one after another on this TaskQueue thread.
+    private const string PaymentThreadId = "cashless";
+    private readonly DeviceManager _DeviceManager;
+
+    public CashlessController(DeviceManager deviceManager)
+    {
+        _DeviceManager = deviceManager;
+    }
+
     /// <summary>
     /// Метод проведения банковской операции.
     /// </summary>
@@ -42,7 +54,13 @@ public class CashlessController : ControllerBase
     {
         // The document takes the 200 schema from the declared return type. It therefore shows
         // Response, not the PaymentResponse instance built here.
-        return new PaymentResponse();
+        payment.Info = string.IsNullOrEmpty(payment.ExternalId) ? Guid.NewGuid().ToString() : payment.ExternalId;
+        TaskQueue.AddTask(PaymentThreadId, () => RunPaymentOperation(() => _DeviceManager.CashlessPayment(payment)));
+        return new PaymentResponse
+        {
+            Success = true,
+            RequestId = payment.Info
+        };
     }
 
     /// <summary>
@@ -58,17 +76,26 @@ public class CashlessController : ControllerBase
     [HttpPost, Route("checkPay"), Consumes("application/json"), Produces("application/json")]
     public PaymentCheckResponse CashlessCheck( [FromBody] CheckPaymentRequest checkPayment)
     {
-         // Fixed sample values. The request body is never read, so every call gets this same
-         // reply.
-         return new PaymentCheckResponse
-         {
-             Success = true,
-             InvalidAmount = false,
-             Message = "text message",
-             PaymentStatus = KKMLib.Models.EnumStatus.Ok,
-             SendStatus = KKMLib.Models.EnumStatus.Ok
-         };
-         
+        // Only the last operation is kept; an older or unknown id is not found.
+        var operation = _DeviceManager.PaymentStatusLastOperation.GetCloneData();
+        if (string.IsNullOrEmpty(checkPayment.RequestId) || operation.GetInfo() != checkPayment.RequestId)
+        {
+            return new PaymentCheckResponse
+            {
+                Success = false,
+                Message = $"Операция {checkPayment.RequestId} не найдена"
+            };
+        }
+
+        var response = operation.GetLastResponse();
+        return new PaymentCheckResponse
+        {
+            Success = true,
+            InvalidAmount = response != null && response.Amount != operation.GetAmount(),
+            Message = response == null ? "" : (string.IsNullOrEmpty(response.ErrorMessage) ? response.Check ?? "" : response.ErrorMessage),
+            PaymentStatus = operation.GetPaymentStatus(),
+            SendStatus = operation.GetSendingStatus()
+        };
     }
 
     /// <summary>
@@ -87,7 +114,11 @@ public class CashlessController : ControllerBase
     {
         // There is no body parameter, so the document shows no request schema even though the
         // action declares Consumes.
-        return new PaymentResponse();
+        _DeviceManager.UpdatePaymentDevice();
+        return new PaymentResponse
+        {
+            Success = _DeviceManager.HasPaymentDevice
+        };
     }
 
     /// <summary>
@@ -117,11 +148,12 @@ public class CashlessController : ControllerBase
     [HttpPost, Route("return"), Consumes("application/json"), Produces("application/json")]
     public Response CashlessReturn([FromBody] ProcessPaymentRequest payment)
     {
-        // Message is not set here. If it stays null, NullValueHandling.Ignore leaves it out of the
-        // JSON.
-        return new Response
+        payment.Info = string.IsNullOrEmpty(payment.ExternalId) ? Guid.NewGuid().ToString() : payment.ExternalId;
+        TaskQueue.AddTask(PaymentThreadId, () => RunPaymentOperation(() => _DeviceManager.CashlessReturn(payment.Amount, payment.Info)));
+        return new PaymentResponse
         {
-            Success = true 
+            Success = true,
+            RequestId = payment.Info
         };
     }
 
@@ -139,12 +171,24 @@ public class CashlessController : ControllerBase
     [HttpPost, Route("closeShift"), Consumes("application/json"), Produces("application/json")]
     public Response CloseShift()
     {
-        
-        // The same fixed reply comes back whatever the device or shift state.
+        if (!_DeviceManager.HasPaymentDevice)
+        {
+            return new Response
+            {
+                Success = false,
+                Message = "Платежное устройство не подключено"
+            };
+        }
+        // The slip is printed on the register, as DeviceManager.CloseShift does.
+        var slip = _DeviceManager.ClosePaymentShift();
+        if (!string.IsNullOrEmpty(slip))
+        {
+            _DeviceManager.PrintTextCheck(slip);
+        }
         return new Response
         {
             Success = true,
-            Message = "text message"
+            Message = slip
         };
     }
 
@@ -163,12 +207,18 @@ public class CashlessController : ControllerBase
     [HttpPost, Route("stat"), Consumes("application/json"), Produces("application/json")]
     public Response GetStat([FromBody] PaymentDeviceStatisticRequest request)
     {
-        // The uuid in the request is never checked here, so any value, including an incorrect one,
-        // gets this success reply.
+        if (!string.IsNullOrEmpty(request.Uuid) && !Guid.TryParse(request.Uuid, out _))
+        {
+            return new Response
+            {
+                Success = false,
+                Message = $"Некорректный uuid устройства: {request.Uuid}"
+            };
+        }
         return new Response
         {
             Success = true,
-            Message = "text message"
+            Message = _DeviceManager.PrintCashlessReport(false)
         };
     }
 
@@ -190,11 +240,33 @@ public class CashlessController : ControllerBase
     [HttpPost, Route("info"), Consumes("application/json"), Produces("application/json")]
     public CashlessInfoReponse GetInfo()
     {
-        // Only Success and DeviceType are set. Any member left null is omitted from the output.
+        if (!_DeviceManager.HasPaymentDevice)
+        {
+            return new CashlessInfoReponse
+            {
+                Success = false
+            };
+        }
         return new CashlessInfoReponse
         {
             Success = true,
-            DeviceType = "name type device"
+            DeviceType = _DeviceManager.PaymentDeviceType.ToString()
         };
+    }
+
+    // Runs a card operation on the queue's thread. An exception there would end the program, so it
+    // is logged and the operation is marked failed.
+    private bool RunPaymentOperation(Func<ProcessPaymentResponse> operation)
+    {
+        try
+        {
+            return operation().IsSuccess;
+        }
+        catch (Exception ex)
+        {
+            LoggerModel.Create(NLog.LogLevel.Error, $"Безналичная операция - ошибка: {ex}");
+            _DeviceManager.PaymentStatusLastOperation.UpdatePaymentStatus(EnumStatus.Error);
+            return false;
+        }
     }
 }

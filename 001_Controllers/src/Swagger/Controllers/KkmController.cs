@@ -1,4 +1,8 @@
 using KKMCommon.Messages;
+using KKMCommon.Models;
+using KKMLib;
+using KKMLib.KKM;
+using KKMLib.Logic;
 using KKMLib.Logic.HttpServer;
 using Microsoft.AspNetCore.Mvc;
 using System.ComponentModel;
@@ -15,6 +19,13 @@ namespace Swagger.Controllers;
 [Route("kkm")]
 public class KkmController : ControllerBase
 {
+    private readonly DeviceManager _DeviceManager;
+
+    public KkmController(DeviceManager deviceManager)
+    {
+        _DeviceManager = deviceManager;
+    }
+
     /// <summary>
     /// Печать чека на ККМ
     /// </summary>
@@ -122,13 +133,26 @@ public class KkmController : ControllerBase
     [HttpPost, Route("check"), Consumes("application/json"), Produces("application/json")]
     public PrintCheckReponse PrintCheck([FromBody] KkmPrint kkmPrint)
     {
-        // Always returns Success false with a message, whatever KkmPrint holds. The documented 200
-        // schema comes from PrintCheckReponse, the declared return type.
-        return new PrintCheckReponse
+        try
         {
-            Success = false,
-            Message = "text message"
-        };
+            // Fiscal data comes back for a fiscal receipt only; it is null for the other kinds.
+            var fiscalData = _DeviceManager.ProcessKKmOrder(kkmPrint);
+            return new PrintCheckReponse
+            {
+                Success = true,
+                Message = "Чек напечатан",
+                FiscalData = fiscalData
+            };
+        }
+        catch (Exception ex)
+        {
+            LoggerModel.Create(NLog.LogLevel.Error, $"Печать чека - ошибка: {ex}");
+            return new PrintCheckReponse
+            {
+                Success = false,
+                Message = ex.Message
+            };
+        }
     }
     /// <summary>
     /// Печать отчета
@@ -152,9 +176,31 @@ public class KkmController : ControllerBase
     [HttpPost, Route("report"), Consumes("application/json"), Produces("application/json")]
     public Response PrintReport([FromBody] PrintKkmReportMessage kkmReport)
     {
-        // No properties are set, so the reply carries only the type's default values, and null
-        // members are left out of the JSON.
-        return new Response();
+        bool closeSession;
+        switch (kkmReport.RepPrintType)
+        {
+            case "xReport":
+                closeSession = false;
+                break;
+            case "zReport":
+                closeSession = true;
+                break;
+            default:
+                return new Response
+                {
+                    Success = false,
+                    Message = $"Неизвестный тип отчета: {kkmReport.RepPrintType}"
+                };
+        }
+        for (int i = 0; i < kkmReport.NumPrinting; i++)
+        {
+            _DeviceManager.PrintKkmReport(closeSession, null);
+        }
+        return new Response
+        {
+            Success = true,
+            Message = closeSession ? "Отчет с гашением напечатан" : "Отчет без гашения напечатан"
+        };
     }
 
     /// <summary>
@@ -176,8 +222,15 @@ public class KkmController : ControllerBase
     [HttpPost, Route("info"), Consumes("application/json"), Produces("application/json")]
     public KkmInfoResponse GetInfo()
     {
-        // Built with no properties set, so the reply holds only the defaults of KkmInfoResponse.
-        // Any null members are omitted from the output.
-        return new KkmInfoResponse();
+        var connected = _DeviceManager.HasKkm;
+        var info = connected ? _DeviceManager.GetKkmInfo() : null;
+        return new KkmInfoResponse
+        {
+            DeviceType = info == null ? null : $"{(KKMDriverType)AppSettings.GlobalParameters.KkmDriver} {info.FirmwareVersion}",
+            Connected = connected,
+            // DeviceManager.CloseShift closes the register's shift and the terminal's together.
+            IsOneShift = connected && _DeviceManager.HasPaymentDevice,
+            DateTime = DateTimeOffset.Now
+        };
     }
 }

@@ -1,4 +1,5 @@
 using KKMCommon.Messages;
+using KKMLib.Logic;
 using KKMLib.Logic.HttpServer;
 using Microsoft.AspNetCore.Mvc;
 using System.ComponentModel;
@@ -6,22 +7,28 @@ using System.ComponentModel;
 namespace Swagger.Controllers;
 
 /// <summary>
-/// Routes resolve to /api-kkm/print/check_by_fd and /api-kkm/print/service. Both bind the same
-/// PrintServiceCheckRequest type.
+/// Routes resolve to /api-kkm/print/check_by_fd and /api-kkm/print/service.
 /// </summary>
 [ApiController]
 [DisplayName("CustomControllerName")]
 [Route("print")]
 public class PrintController : ControllerBase
 {
+    private readonly DeviceManager _DeviceManager;
+
+    public PrintController(DeviceManager deviceManager)
+    {
+        _DeviceManager = deviceManager;
+    }
    
     /// <summary>
     /// Печать чеков полного расчета
     /// </summary>
-    /// <param name="request">Объект типа PrintServiceCheckRequest</param>
+    /// <param name="request">Объект типа PrintCheckByFD</param>
     [HttpPost, Route("check_by_fd"), Consumes("application/json"), Produces("application/json")]
-    public Response PrintCheckFfd([FromBody] PrintServiceCheckRequest request)
+    public Response PrintCheckFfd([FromBody] PrintCheckByFD request)
     {
+        _DeviceManager.ProcessCheckByFD(request);
         // new() is target-typed to Response from the method's return type.
         return new()
         {
@@ -29,6 +36,9 @@ public class PrintController : ControllerBase
         };
     }
 
+    /// <summary>
+    /// Печать служебного документа
+    /// </summary>
     /// <param name="request">Объект типа PrintServiceCheckRequest</param>
     /// <remarks>
     /// <pre><code>{
@@ -49,7 +59,7 @@ public class PrintController : ControllerBase
     [HttpPost, Route("service"), Consumes("application/json"), Produces("application/json")]
     public Response GetService([FromBody] PrintServiceCheckRequest request)
     {
-        // Fixed reply whatever docType is sent.
+        _DeviceManager.ServiceCheckPrinter.Print(request.DocType, _DeviceManager);
         return new()
         {
             Success = true

@@ -1,0 +1,73 @@
+using System.Collections.Generic;
+using System.IO.Ports;
+
+namespace KKMLib.Logic
+{
+    /// <summary>
+    /// The bytes one virtual port has sent and not yet passed to the real port, and how long
+    /// (in the redirector's 1-second ticks) that port has been idle.
+    /// </summary>
+    internal class DataTransfer
+    {
+        /// <summary>
+        /// Ticks without new data after which the transfer counts as complete.
+        /// </summary>
+        private const int IdleTicks = 2;
+
+        private readonly List<byte> m_data = new List<byte>();
+        private int m_idleTicks;
+
+        public DataTransfer(SerialPort port)
+        {
+            Port = port;
+        }
+
+        public int portId { get; set; }
+
+        public SerialPort Port { get; }
+
+        public bool HasPortData
+        {
+            get
+            {
+                lock (m_data)
+                {
+                    return m_data.Count > 0;
+                }
+            }
+        }
+
+        public bool IsComplete => m_idleTicks >= IdleTicks;
+
+        public void AddPortData(byte[] data)
+        {
+            lock (m_data)
+            {
+                m_data.AddRange(data);
+            }
+        }
+
+        /// <summary>
+        /// Returns the queued bytes and empties the queue.
+        /// </summary>
+        public byte[] GetPortData()
+        {
+            lock (m_data)
+            {
+                byte[] data = m_data.ToArray();
+                m_data.Clear();
+                return data;
+            }
+        }
+
+        public void resetTime()
+        {
+            m_idleTicks = 0;
+        }
+
+        public void increaseTime()
+        {
+            m_idleTicks++;
+        }
+    }
+}

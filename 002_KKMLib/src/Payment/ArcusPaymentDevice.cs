@@ -1,0 +1,12 @@
+namespace KKMLib.Payment
+{
+    /// <summary>
+    /// The Arcus card terminal.
+    /// </summary>
+    public class ArcusPaymentDevice : TerminalPaymentDevice
+    {
+        public ArcusPaymentDevice() : base("Аркус")
+        {
+        }
+    }
+}
