@@ -72,7 +72,6 @@ var app = builder.Build();
 // The library reads its settings from AppSettings.GlobalParameters; they must be there before
 // DeviceManager is created.
 app.Configuration.GetSection("GlobalParameters").Bind(AppSettings.GlobalParameters);
-AppSettings.QueueNotifyHandler = text => app.Logger.LogWarning("Уведомление: {Text}", text);
 app.Services.GetRequiredService<DeviceManager>();
 
 // Must come before UseRouting so that /api-kkm is stripped from the path before routes are

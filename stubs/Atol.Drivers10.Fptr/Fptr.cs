@@ -30,7 +30,6 @@ namespace Atol.Drivers10.Fptr
         private static readonly Dictionary<int, decimal> ShiftSums = new Dictionary<int, decimal>();
         private static decimal _cashIn, _cashOut;
         private static readonly List<string> Pictures = new List<string>();
-        private static readonly Dictionary<int, string> DeviceSettings = new Dictionary<int, string>();
 
         // --- Physical conditions a test can put the register in.
         /// <summary>False while the register's cable is pulled: open and every command fail with "no connection" (2).</summary>
@@ -284,7 +283,7 @@ namespace Atol.Drivers10.Fptr
             return 0;
         });
 
-        public int writeDeviceSetting() => Run(true, () => { DeviceSettings[Int(65650)] = Str(65651); return 0; });
+        public int writeDeviceSetting() => Run(true, () => 0);
 
         public int utilFormTlv() => Run(true, () =>
         {

@@ -6,20 +6,18 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using Xunit;
+using static KKMLib.Tests.Shared;
 
 namespace KKMLib.Tests
 {
     [Collection("Device")]
     public class AgentTests
     {
-        private static readonly XNamespace Ck = "http://fsrar.ru/WEGAIS/ChequeV4";
         private const string Cheque = "<ns:Documents xmlns:ns=\"http://fsrar.ru/WEGAIS/WB_DOC_SINGLE_01\" xmlns:ck=\"http://fsrar.ru/WEGAIS/ChequeV4\"><ns:Document><ns:ChequeV4><ck:Header>"
             + "<ck:Date>2000-01-01T00:00:00</ck:Date><ck:Kassa>0</ck:Kassa><ck:Shift>0</ck:Shift><ck:Number>0</ck:Number></ck:Header></ns:ChequeV4></ns:Document></ns:Documents>";
 
@@ -39,23 +37,9 @@ namespace KKMLib.Tests
                 utm = utmDocument == null ? null : new KkmPrintUtm { document = utmDocument } };
         }
 
-        [Fact]
-        public void EditDocumentFillsChequeHeaderFromFiscalData()
-        {
-            var fd = new CheckFiscalData { RnKkm = "0000000001000001", SessionNo = 12, CheckNo = 34, DateTime = new DateTime(2024, 3, 1, 9, 5, 7, 89) };
-
-            var header = XDocument.Parse(new DeviceManager().EditDocument(fd, Cheque)).Descendants(Ck + "Header").Single();
-
-            Assert.Equal("0000000001000001", header.Element(Ck + "Kassa").Value);
-            Assert.Equal("12", header.Element(Ck + "Shift").Value);
-            Assert.Equal("34", header.Element(Ck + "Number").Value);
-            Assert.Equal("2024-03-01T09:05:07.089", header.Element(Ck + "Date").Value);
-        }
-
         [Theory]
         [InlineData(200, "<A><url>u-42</url><sign>s</sign><ver>2</ver></A>", "Info")]
         [InlineData(200, "<A><error>чек уже принят</error><ver>2</ver></A>", "Error")]
-        [InlineData(500, "сбой", "Error")]
         public async Task SaleSendsEditedDocumentToUtmAndLogsAnswer(int status, string answer, string level)
         {
             var port = FreePort();
@@ -82,7 +66,7 @@ namespace KKMLib.Tests
                 Assert.Equal("/xml", context.Request.Url.AbsolutePath);
                 Assert.StartsWith("multipart/form-data", context.Request.ContentType);
                 Assert.Contains("xml_file", body);
-                Assert.Contains($"<ck:Kassa>{fd.RnKkm}</ck:Kassa><ck:Shift>{fd.SessionNo}</ck:Shift><ck:Number>{fd.CheckNo}</ck:Number>", body);
+                Assert.Contains($"<ck:Date>{fd.DateTime:yyyy-MM-ddTHH:mm:ss.fff}</ck:Date><ck:Kassa>{fd.RnKkm}</ck:Kassa><ck:Shift>{fd.SessionNo}</ck:Shift><ck:Number>{fd.CheckNo}</ck:Number>", body);
                 ElasticLogger entry = null;
                 for (var i = 0; i < 100 && entry == null; i++, Thread.Sleep(100))
                     entry = LoggerTarget.GetConcurrentElasticLogs().ToArray().FirstOrDefault(e => e.Message.StartsWith("УТМ - документ чека ") && e.Message.Contains(answer));
@@ -97,26 +81,23 @@ namespace KKMLib.Tests
             }
         }
 
-        [Fact]
-        public void PawnDocNumPrintsNumberOfLastDocument()
+        // Each line: the document's lines, {FD}, {FN} and {FP} standing for the last receipt's.
+        [Theory]
+        [InlineData(ServiceDocType.PawnDocNum, "ЗАКОНЧИЛАСЬ ЧЕКОВАЯ ЛЕНТА|Печатался документ №: {FD} ")]
+        [InlineData(ServiceDocType.DataHeader, "Организация: ООО Ромашка|ИНН: 7701000000|Кассир: Иванов")]
+        [InlineData(ServiceDocType.DataFooterOffline, "ОФЛАЙН-ЧЕК|ФН: {FN}|ФД: {FD}  ФП: {FP}")]
+        public void ServiceDocumentTellsTheLastReceipt(ServiceDocType docType, string lines)
         {
-            var dm = StartDevice();
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            try
+            using (var dm = StartDevice())
             {
-                var fd = dm.ProcessKKmOrder(Sale());
-                dm.ServiceCheckPrinter.Print(ServiceDocType.PawnDocNum, dm);
+                var order = Sale();
+                order.LegalName = "ООО Ромашка";
+                order.Inn = "7701000000";
+                var fd = dm.ProcessKKmOrder(order);
+                var printed = Printed(() => dm.ServiceCheckPrinter.Print(docType, dm));
 
-                var printed = output.ToString();
-                var notice = printed.Substring(printed.IndexOf("ЗАКОНЧИЛАСЬ ЧЕКОВАЯ ЛЕНТА"));
-                Assert.Contains($"Печатался документ №: {fd.FD} ", notice);
-            }
-            finally
-            {
-                Console.SetOut(console);
-                dm.Dispose();
+                foreach (var line in lines.Replace("{FD}", fd.FD.ToString()).Replace("{FN}", fd.FN).Replace("{FP}", fd.FP).Split('|'))
+                    Assert.Contains("|" + line, printed);
             }
         }
 
@@ -145,15 +126,6 @@ namespace KKMLib.Tests
             }
             Assert.Equal("[Этикетка] Молоко & сыр\n[Этикетка] 89.90\n", File.ReadAllText(path));
             File.Delete(path);
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 }

@@ -21,6 +21,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using static KKMLib.Tests.Shared;
 
 namespace KKMLib.Tests
 {
@@ -101,22 +102,6 @@ namespace KKMLib.Tests
 
         internal static bool WorkerEnded(object client) =>
             ((Thread)client.GetType().GetField("m_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).Join(3000);
-
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        internal static bool Poll(Func<bool> done, int sec = 5)
-        {
-            for (var sw = Stopwatch.StartNew(); !done(); Thread.Sleep(50))
-                if (sw.Elapsed.TotalSeconds > sec) return false;
-            return true;
-        }
     }
 
     public class LinkPeerTests
@@ -164,7 +149,7 @@ namespace KKMLib.Tests
             string name = Guid.NewGuid().ToString("N") + ".txt";
             string resources = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
             Directory.CreateDirectory(resources);
-            string prefix = $"http://127.0.0.1:{LinkTests.FreePort()}/";
+            string prefix = $"http://127.0.0.1:{FreePort()}/";
             int hits = 0;
             var http = new HttpListener { Prefixes = { prefix } };
             http.Start();
@@ -280,7 +265,7 @@ namespace KKMLib.Tests
         public JObject Wait(Func<JObject, bool> match, int sec = 5)
         {
             JObject found = null;
-            LinkTests.Poll(() => (found = All(match).FirstOrDefault()) != null, sec);
+            Poll(() => (found = All(match).FirstOrDefault()) != null, sec);
             return found;
         }
 

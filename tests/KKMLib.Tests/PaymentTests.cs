@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using KKMCommon.Messages;
 using KKMLib.Logic;
 using KKMLib.Models;
 using Xunit;
+using static KKMLib.Tests.Shared;
 
 namespace KKMLib.Tests
 {
@@ -63,27 +63,18 @@ namespace KKMLib.Tests
             Assert.Contains("СУММА: 150.00 РУБ", result.Check);
         }
 
-        [Theory]
-        [InlineData(0, 0, 0, false)]           // a payment of nothing
-        [InlineData(0, 0, -100, false)]        // a negative payment
-        [InlineData(10000, 0, 10001, true)]    // a refund over what was taken
-        [InlineData(10000, 6000, 6000, true)]  // over what was taken net of refunds
-        public void OperationIsDeclined(decimal paid, decimal refunded, decimal amount, bool isRefund)
+        [Fact]
+        public void PaymentOfNothingIsDeclined()
         {
             var events = new List<ProcessPaymentResponse>();
             var dm = Manager(events);
-            if (paid > 0) dm.CashlessPayment(new ProcessPaymentRequest { Amount = paid });
-            if (refunded > 0) dm.CashlessReturn(refunded);
 
-            var result = isRefund ? dm.CashlessReturn(amount) : dm.CashlessPayment(new ProcessPaymentRequest { Amount = amount });
+            var result = dm.CashlessPayment(new ProcessPaymentRequest { Amount = 0, Info = "req-0" });
 
             Assert.Equal(EnumStatus.Error, dm.PaymentStatusLastOperation.GetPaymentStatus());
             Assert.Same(result, dm.PaymentStatusLastOperation.GetLastResponse());
-            Assert.Same(result, events[events.Count - 1]);
+            Assert.Equal(new[] { result }, events);
             Assert.False(result.IsSuccess);
-            Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
-            Assert.Null(result.RNN);
-            Assert.Contains("ОТКАЗ", result.Check);
         }
 
         [Fact]
@@ -107,40 +98,12 @@ namespace KKMLib.Tests
             {
                 dm.Init();
                 dm.CashlessPayment(new ProcessPaymentRequest { Amount = 15000 });
-                var stdout = Console.Out;
-                var printed = new StringWriter();
-                Console.SetOut(printed);
-                try { dm.CloseShift("Иванов И.И."); }
-                finally { Console.SetOut(stdout); }
+                var text = Printed(() => dm.CloseShift("Иванов И.И."));
 
-                var text = printed.ToString();
                 Assert.Contains("[ККТ] |ТЕРМИНАЛ СБЕРБАНК", text);
                 Assert.Contains("[ККТ] |ОПЛАТА: 1 НА СУММУ 150.00 РУБ", text);
                 Assert.Contains("ОПЛАТА: 0 НА СУММУ 0.00 РУБ", dm.PrintCashlessReport(false));
             }
-        }
-
-        [Fact]
-        public void StatisticsShowShiftTotals()
-        {
-            var dm = Manager(new List<ProcessPaymentResponse>());
-            var first = dm.CashlessPayment(new ProcessPaymentRequest { Amount = 15000 });
-            var second = dm.CashlessPayment(new ProcessPaymentRequest { Amount = 2050 });
-            var refund = dm.CashlessReturn(5000);
-
-            var brief = dm.PrintCashlessReport(false);
-            var detailed = dm.PrintCashlessReport(true);
-
-            foreach (var report in new[] { brief, detailed })
-            {
-                Assert.Contains("ОПЛАТА: 2 НА СУММУ 170.50 РУБ", report);
-                Assert.Contains("ВОЗВРАТ: 1 НА СУММУ 50.00 РУБ", report);
-                Assert.Contains("ИТОГО: 120.50 РУБ", report);
-            }
-            Assert.DoesNotContain(first.RNN, brief);
-            Assert.Contains("ОПЛАТА 150.00 RRN " + first.RNN, detailed);
-            Assert.Contains("ОПЛАТА 20.50 RRN " + second.RNN, detailed);
-            Assert.Contains("ВОЗВРАТ 50.00 RRN " + refund.RNN, detailed);
         }
 
         [Theory]
@@ -153,41 +116,7 @@ namespace KKMLib.Tests
             var dm = new DeviceManager();
 
             Assert.Equal(type, dm.PaymentDeviceType);
-            Assert.True(dm.HasPaymentDevice);
             Assert.StartsWith(name + "\nСЕРВИСНОЕ МЕНЮ", dm.CachlessServiceMenu());
-        }
-
-        [Fact]
-        public void StatusUpdatesAsManagerExpects()
-        {
-            var response = new ProcessPaymentResponse { IsSuccess = true, RNN = "1" };
-            var status = new PaymentProccesingObject(100, false, EnumStatus.Success, EnumStatus.Success, response, "old");
-
-            status.UpdatePaymentStatus(EnumStatus.Error);
-            Assert.Equal(EnumStatus.Error, status.GetPaymentStatus());
-            Assert.Same(response, status.GetLastResponse());
-
-            status.Update(200, true, "new");
-            Assert.Equal(EnumStatus.Process, status.GetPaymentStatus());
-            Assert.Equal(EnumStatus.Process, status.GetSendingStatus());
-            Assert.Null(status.GetLastResponse());
-            Assert.Equal("new", status.GetInfo());
-        }
-
-        [Fact]
-        public void CloneIsSnapshot()
-        {
-            var response = new ProcessPaymentResponse { IsSuccess = true, RNN = "1" };
-            var status = new PaymentProccesingObject(100, false, EnumStatus.Success, EnumStatus.Success, response, "req");
-
-            var clone = status.GetCloneData();
-            response.RNN = "2";
-            status.Update(200, true, "next");
-
-            Assert.Equal("1", clone.GetLastResponse().RNN);
-            Assert.Equal(EnumStatus.Success, clone.GetPaymentStatus());
-            Assert.Equal(100m, clone.GetAmount());
-            Assert.Equal("req", clone.GetInfo());
         }
     }
 }

@@ -2,15 +2,19 @@ using Atol.Drivers10.Fptr;
 using KKMCommon.Messages;
 using KKMLib.KKM;
 using KKMLib.Logic;
+using KKMLib.Printer;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using static KKMLib.Tests.Shared;
 
 namespace KKMLib.Tests
 {
@@ -28,16 +32,10 @@ namespace KKMLib.Tests
             _Dm.Init();
         }
 
-        public void Dispose() => _Dm.Dispose();
-
-        private static string Printed(Action job)
+        public void Dispose()
         {
-            var was = Console.Out;
-            var register = new StringWriter();
-            Console.SetOut(register);
-            try { job(); }
-            finally { Console.SetOut(was); }
-            return register.ToString();
+            _Dm.Dispose();
+            AppSettings.GlobalParameters = new ParametersObject();
         }
 
         private (string, CheckFiscalData) Sell(KkmPrint order)
@@ -188,6 +186,144 @@ namespace KKMLib.Tests
             Assert.NotNull(_Dm.ProcessKKmOrder(Water()));
         }
 
+        [Theory]
+        [InlineData(150, true, "ЧЕК КОРРЕКЦИИ (тип 7), кассир: Петров", "оплата наличными: 150.00")]
+        [InlineData(-150, false, "ЧЕК КОРРЕКЦИИ (тип 9), кассир: Петров", "оплата электронно: 150.00")]
+        public void CorrectionReceiptIsPrinted(decimal amount, bool isCash, string receipt, string payment)
+        {
+            string printed = Printed(() => _Dm.PrintCheckCorrection(amount, new DateTime(2024, 3, 1), "Петров", isCash));
+
+            Assert.Contains("==== ЧЕК: " + receipt, printed);
+            Assert.Contains(payment, printed);
+            Assert.Contains("ИТОГ: 150.00", printed);
+        }
+
+        [Fact]
+        public void CashIncomeAndOutcomeShowInXReport()
+        {
+            _Dm.PrintKkmReport(true, "Петров"); // a new shift starts with no cash moved
+            _Dm.cashIncome(1000);
+            _Dm.cashOutcome(300);
+
+            Assert.Contains("внесено: 1000.00, выплачено: 300.00", Printed(() => _Dm.PrintKkmReport(false, "Петров")));
+        }
+
+        [Fact]
+        public void ClicheImageIsLoadedIntoTheRegister()
+        {
+            string picture = Path.GetTempFileName();
+            try
+            {
+                Assert.Contains("картинка №1 загружена: " + picture, Printed(() => _Dm.LoadClicheImage(picture)));
+            }
+            finally { File.Delete(picture); }
+        }
+
+        [Fact]
+        public void QrCodeIsPrinted()
+        {
+            Assert.Contains("[ККТ] [QR, масштаб 5] t=20240301T0905&s=45.00", Printed(() => _Dm.PrintQrCode("t=20240301T0905&s=45.00")));
+        }
+
+        [Fact]
+        public void WrittenOffProductsArePrinted()
+        {
+            var task = new ServiceCheckPrintTask { Products = new[] { new ServiceCheckProduct { Name = "Борщ", Count = 2 } }, Time = "12:30", OrderCode = "A-5", Table = "7", User = "Петров" };
+            string printed = Printed(() => _Dm.PrintDeleteProducts(task));
+
+            Assert.Contains("|СПИСАНИЕ БЛЮД", printed);
+            Assert.Matches(@"\|Борщ +x 2\|", printed);
+            Assert.Matches(@"\|Стол +7\|", printed);
+            Assert.Matches(@"\|Пользователь +Петров\|", printed);
+            Assert.Contains("-------- отрез --------", printed);
+        }
+
+        [Fact]
+        public void TemplateIsPrintedAsText()
+        {
+            var values = new TemplateValues { OrderNo = "N-1", Total = "120.50 ₸", Products = { new ProductLine { Name = "Шай", Quantity = "1 x 30.50", Sum = "30.50" } } };
+            string printed = Printed(() => _Dm.ProcessKKMPrintNoFiscalData(values, XmlTemplate.Kazakhstan));
+
+            Assert.Contains("|Тапсырыс № N-1", printed);
+            Assert.Contains("|Шай", printed);
+            Assert.Contains("|1 x 30.50 30.50", printed);
+            Assert.Contains("|БАРЛЫҒЫ 120.50 ₸", printed);
+        }
+
+        [Fact]
+        public void TestPrintIsPrintedAsIs()
+        {
+            var (printed, fd) = Sell(new KkmPrint { IsFiscal = true, TestPrint = "ПРОВЕРКА ПЕЧАТИ\nстрока 2" });
+
+            Assert.Null(fd);
+            Assert.Contains("|ПРОВЕРКА ПЕЧАТИ ", printed);
+            Assert.Contains("|строка 2 ", printed);
+            Assert.DoesNotContain("==== ЧЕК", printed);
+        }
+
+        [Fact]
+        public void DrawerOpensByRegister()
+        {
+            Assert.Contains("[ККТ] денежный ящик открыт", Printed(() => _Dm.OpenDrawer()));
+        }
+
+        // The drawer hangs on a receipt printer: a CUPS raw queue whose device is a socket this test listens on.
+        [Fact]
+        public void DrawerOpensByPrinterName()
+        {
+            var printer = new TcpListener(IPAddress.Loopback, 0);
+            printer.Start();
+            string queue = "Drawer" + ((IPEndPoint)printer.LocalEndpoint).Port;
+            Run("lpadmin", $"-p {queue} -v socket://127.0.0.1:{((IPEndPoint)printer.LocalEndpoint).Port} -E");
+            try
+            {
+                AppSettings.GlobalParameters.ComPortCashDrawer = queue;
+                _Dm.OpenDrawer();
+
+                var accept = printer.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(30000));
+                using (var client = accept.Result)
+                {
+                    var bytes = new byte[5];
+                    client.ReceiveTimeout = 10000;
+                    for (int n = 0, r; n < bytes.Length; n += r)
+                        Assert.True((r = client.GetStream().Read(bytes, n, bytes.Length - n)) > 0);
+                    Assert.Equal(new byte[] { 0x1B, 0x70, 0x00, 0x19, 0xFA }, bytes);
+                }
+            }
+            finally
+            {
+                printer.Stop();
+                Run("lpadmin", "-x " + queue);
+            }
+        }
+
+        [Fact]
+        public void RegisterIsReachedOverTcp()
+        {
+            AppSettings.GlobalParameters = new ParametersObject { KkmConnectionType = 1, KkmIpPort = "127.0.0.1:5555" };
+            using (var dm = new DeviceManager())
+            {
+                string printed = Printed(dm.Init);
+
+                Assert.True(dm.HasKkm);
+                Assert.Contains("соединение: Model=500, Port=2, IPAddress=127.0.0.1, IPPort=5555", printed);
+            }
+        }
+
+        [Fact]
+        public void DisabledRegisterIsNotStarted()
+        {
+            AppSettings.GlobalParameters = new ParametersObject { KkmDisabled = true };
+            using (var dm = new DeviceManager())
+            {
+                dm.Init();
+
+                Assert.False(dm.HasKkm);
+                Assert.Null(dm.GetKkmInfo());
+            }
+        }
+
         // Mono's SerialPort asks a port for its modem lines (TIOCMGET), which a pseudo-terminal lacks
         // (mono/mono#21203): the sale runs in a child mono whose ioctl answers for them as a serial
         // port's driver would. socat writes what reaches the port into a file.
@@ -213,20 +349,6 @@ int ioctl(int fd, unsigned long req, ...) {
     dm.ProcessKKmOrder(new KKMCommon.Messages.KkmPrint { IsFiscal = true, HasCash = true, TotalAmount = 45,
         Items = new[] { new KKMCommon.Messages.OrderItem { Name = ""Вода"", Price = 45, Count = 1 } } });
     dm.Dispose(); } }";
-
-        private static string Run(string file, string args, string preload = null)
-        {
-            var start = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
-            start.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
-            if (preload != null) start.EnvironmentVariables["LD_PRELOAD"] = preload;
-            using (var p = Process.Start(start))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, file + " failed: " + output);
-                return output;
-            }
-        }
 
         [Fact]
         public void DrawerOpensByComPortAfterCashSale()

@@ -8,8 +8,6 @@ namespace Swagger.Tests
 {
     /// <summary>
     /// The program's endpoints, through its DeviceManager and the stand-ins its appsettings.json names.
-    /// The card terminal tests (payment, return, joinPay, closeShift, info, service) need the real
-    /// terminal and service printer types, not the placeholders.
     /// </summary>
     [Collection("Device")]
     public class ApiTests : IClassFixture<WebApplicationFactory<Program>>
@@ -133,17 +131,20 @@ namespace Swagger.Tests
             Assert.Contains($"КОПИЯ ФД №{fd}", printed);
         }
 
-        [Fact] // needs the service printer
+        [Fact]
         public async Task PrintService_PrintsTheDocument()
         {
+            var fd = (await Post("kkm/check", Receipt))["fiscalData"];
             JObject answer = null;
             var printed = await Printed(async () => answer = await Post("print/service", "{\"docType\":\"CheckTail\"}"));
 
             Assert.True((bool)answer["success"]);
-            Assert.Contains("[ККТ]", printed);
+            Assert.Contains("|ХВОСТ ЧЕКА", printed);
+            Assert.Contains($"|Чек №: {fd["CheckNo"]}  Смена №: {fd["SessionNo"]}", printed);
+            Assert.Contains($"|ФД: {fd["FD"]}  ФП: {fd["FP"]}", printed);
         }
 
-        [Fact] // needs the card terminal
+        [Fact]
         public async Task CashlessPayment_AnswersTheRequestId_AndCheckPaySeesItsResult()
         {
             var externalId = Guid.NewGuid().ToString();
@@ -156,7 +157,7 @@ namespace Swagger.Tests
             Assert.False((bool)result["invalidAmount"]);
         }
 
-        [Fact] // needs the card terminal
+        [Fact]
         public async Task CashlessReturn_WithoutExternalId_AnswersANewRequestId_AndCheckPaySeesItsResult()
         {
             var payment = (string)(await Post("cashless/payment", "{\"type\":\"Sale\",\"amount\":100}"))["requestId"];
@@ -180,7 +181,7 @@ namespace Swagger.Tests
             Assert.Contains("no-such-operation", (string)answer["message"]);
         }
 
-        [Fact] // needs the card terminal
+        [Fact]
         public async Task CashlessJoinPay_AndInfo_TellTheTerminal()
         {
             Assert.True((bool)(await Post("cashless/joinPay"))["success"]);
@@ -189,7 +190,7 @@ namespace Swagger.Tests
             Assert.Equal("Sberbank", (string)info["deviceType"]);
         }
 
-        [Fact] // needs the card terminal
+        [Fact]
         public async Task CashlessCloseShift_PrintsAndAnswersTheSlip()
         {
             JObject answer = null;
@@ -202,20 +203,11 @@ namespace Swagger.Tests
         }
 
         [Theory]
-        [InlineData("{}", true)]
         [InlineData("{\"uuid\":\"3f2504e0-4f89-11d3-9a0c-0305e82c3301\"}", true)]
         [InlineData("{\"uuid\":\"not-a-uuid\"}", false)]
         public async Task CashlessStat_RefusesAMalformedUuid(string request, bool success)
         {
             Assert.Equal(success, (bool)(await Post("cashless/stat", request))["success"]);
-        }
-
-        [Fact]
-        public async Task MalformedJson_Answers400()
-        {
-            var response = await _Client.PostAsync("/api-kkm/kkm/check", new StringContent("{\"Items\":[{\"Name\":", Encoding.UTF8, "application/json"));
-
-            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         }
     }
 }

@@ -14,8 +14,8 @@ namespace KKMLib.Logic
         /// </summary>
         private const int IdleTicks = 2;
 
-        private readonly List<byte> m_data = new List<byte>();
-        private int m_idleTicks;
+        private readonly List<byte> _data = new List<byte>();
+        private int _idleTicks;
 
         public DataTransfer(SerialPort port)
         {
@@ -30,20 +30,20 @@ namespace KKMLib.Logic
         {
             get
             {
-                lock (m_data)
+                lock (_data)
                 {
-                    return m_data.Count > 0;
+                    return _data.Count > 0;
                 }
             }
         }
 
-        public bool IsComplete => m_idleTicks >= IdleTicks;
+        public bool IsComplete => _idleTicks >= IdleTicks;
 
         public void AddPortData(byte[] data)
         {
-            lock (m_data)
+            lock (_data)
             {
-                m_data.AddRange(data);
+                _data.AddRange(data);
             }
         }
 
@@ -52,22 +52,22 @@ namespace KKMLib.Logic
         /// </summary>
         public byte[] GetPortData()
         {
-            lock (m_data)
+            lock (_data)
             {
-                byte[] data = m_data.ToArray();
-                m_data.Clear();
+                byte[] data = _data.ToArray();
+                _data.Clear();
                 return data;
             }
         }
 
         public void resetTime()
         {
-            m_idleTicks = 0;
+            _idleTicks = 0;
         }
 
         public void increaseTime()
         {
-            m_idleTicks++;
+            _idleTicks++;
         }
     }
 }

@@ -1,4 +1,3 @@
-using KKMCommon.Messages;
 using KKMLib.Logic.HttpServer;
 using System;
 using System.Globalization;
@@ -11,14 +10,14 @@ namespace KKMLib.Logic
     public class ServiceCheckPrinter
     {
         private static readonly CultureInfo _Culture = new CultureInfo("ru-RU");
-        private CheckFiscalData _LastCheck;
+        private PrintArgs _LastCheck;
 
         /// <summary>
-        /// Keeps the fiscal data of the receipt the register printed last.
+        /// Keeps the order and the fiscal data of the receipt the register printed last.
         /// </summary>
         internal void CheckPrinted(object sender, PrintArgs e)
         {
-            _LastCheck = e.FD;
+            _LastCheck = e;
         }
 
         /// <summary>
@@ -31,7 +30,8 @@ namespace KKMLib.Logic
 
         private string GetText(ServiceDocType docType, DateTime now)
         {
-            var last = _LastCheck;
+            var order = _LastCheck?.Order;
+            var last = _LastCheck?.FD;
             var docNum = last == null ? "нет данных" : last.FD.ToString();
             switch (docType)
             {
@@ -50,11 +50,17 @@ namespace KKMLib.Logic
                 case ServiceDocType.FullDateString:
                     return now.ToString("D", _Culture);
                 case ServiceDocType.DataHeader:
-                    return "Организация: ______________\nИНН: ______________\nАдрес: ______________\nКассир: ______________";
+                    if (last == null)
+                        return "Напечатанных чеков нет";
+                    return $"Организация: {order.LegalName}\nИНН: {order.Inn}\nАдрес: {order.Address}\nКассир: {order.CashierName}";
                 case ServiceDocType.DataFooter:
-                    return "ЗН ККТ: ______________\nФН: ______________\nФД: ________  ФП: ________\nСПАСИБО ЗА ПОКУПКУ!";
+                    if (last == null)
+                        return "Напечатанных чеков нет";
+                    return $"ЗН ККТ: {last.ZN}\nФН: {last.FN}\nФД: {last.FD}  ФП: {last.FP}\nСПАСИБО ЗА ПОКУПКУ!";
                 case ServiceDocType.DataFooterOffline:
-                    return "ОФЛАЙН-ЧЕК\nФД: ________  ФП: ________\nСПАСИБО ЗА ПОКУПКУ!";
+                    if (last == null)
+                        return "ОФЛАЙН-ЧЕК\nНапечатанных чеков нет";
+                    return $"ОФЛАЙН-ЧЕК\nЗН ККТ: {last.ZN}\nФН: {last.FN}\nФД: {last.FD}  ФП: {last.FP}\nСПАСИБО ЗА ПОКУПКУ!";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(docType), docType, "Неизвестный тип сервисного документа");
             }

@@ -41,7 +41,7 @@ namespace KKMCommon.Messages
         public bool IsZal { get; set; }
         /// <summary>True when the whole order was paid in advance.</summary>
         public bool IsFullPrepayment { get; set; }
-        /// <summary>Forces (true) or forbids (false) an electronic receipt; null: electronic when Email is given.</summary>
+        /// <summary>True forces an electronic receipt; false or null: electronic only when Email is given.</summary>
         public bool? IsElectronicCheck { get; set; }
         /// <summary>Customer e-mail or phone for the electronic receipt.</summary>
         public string Email { get; set; }

@@ -54,13 +54,7 @@ public class CashlessController : ControllerBase
     {
         // The document takes the 200 schema from the declared return type. It therefore shows
         // Response, not the PaymentResponse instance built here.
-        payment.Info = string.IsNullOrEmpty(payment.ExternalId) ? Guid.NewGuid().ToString() : payment.ExternalId;
-        TaskQueue.AddTask(PaymentThreadId, () => RunPaymentOperation(() => _DeviceManager.CashlessPayment(payment)));
-        return new PaymentResponse
-        {
-            Success = true,
-            RequestId = payment.Info
-        };
+        return StartPaymentOperation(payment, () => _DeviceManager.CashlessPayment(payment));
     }
 
     /// <summary>
@@ -148,13 +142,7 @@ public class CashlessController : ControllerBase
     [HttpPost, Route("return"), Consumes("application/json"), Produces("application/json")]
     public Response CashlessReturn([FromBody] ProcessPaymentRequest payment)
     {
-        payment.Info = string.IsNullOrEmpty(payment.ExternalId) ? Guid.NewGuid().ToString() : payment.ExternalId;
-        TaskQueue.AddTask(PaymentThreadId, () => RunPaymentOperation(() => _DeviceManager.CashlessReturn(payment.Amount, payment.Info)));
-        return new PaymentResponse
-        {
-            Success = true,
-            RequestId = payment.Info
-        };
+        return StartPaymentOperation(payment, () => _DeviceManager.CashlessReturn(payment.Amount, payment.Info));
     }
 
     /// <summary>
@@ -251,6 +239,19 @@ public class CashlessController : ControllerBase
         {
             Success = true,
             DeviceType = _DeviceManager.PaymentDeviceType.ToString()
+        };
+    }
+
+    // Gives the operation its request id (externalId, or a new unique one) as the request's Info,
+    // queues it and answers that id at once.
+    private PaymentResponse StartPaymentOperation(ProcessPaymentRequest payment, Func<ProcessPaymentResponse> operation)
+    {
+        payment.Info = string.IsNullOrEmpty(payment.ExternalId) ? Guid.NewGuid().ToString() : payment.ExternalId;
+        TaskQueue.AddTask(PaymentThreadId, () => RunPaymentOperation(operation));
+        return new PaymentResponse
+        {
+            Success = true,
+            RequestId = payment.Info
         };
     }
 
