@@ -41,8 +41,8 @@ namespace KKMLib.Tests
             }
 
             string pdf = null, page = Path.GetTempFileName();
-            Assert.True(Poll(() => (pdf = Directory.GetFiles(spool, "*.pdf").Except(before).FirstOrDefault()) != null, 30));
-            Poll(() => false, 2); // cups-pdf may still be writing it
+            // The job has left the queue once cups-pdf has written the file.
+            Assert.True(Poll(() => Run("lpstat", "-o PDF") == "" && (pdf = Directory.GetFiles(spool, "*.pdf").Except(before).FirstOrDefault()) != null, 30));
             Run("pdftoppm", $"-r 300 -gray -png -singlefile \"{pdf}\" {page}");
             string text = Run("tesseract", $"{page}.png - -l kaz+rus --psm 4");
             File.Delete(pdf);

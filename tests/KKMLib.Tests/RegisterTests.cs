@@ -273,8 +273,9 @@ namespace KKMLib.Tests
         {
             var printer = new TcpListener(IPAddress.Loopback, 0);
             printer.Start();
-            string queue = "Drawer" + ((IPEndPoint)printer.LocalEndpoint).Port;
-            Run("lpadmin", $"-p {queue} -v socket://127.0.0.1:{((IPEndPoint)printer.LocalEndpoint).Port} -E");
+            int port = ((IPEndPoint)printer.LocalEndpoint).Port;
+            string queue = "Drawer" + port;
+            Run("lpadmin", $"-p {queue} -v socket://127.0.0.1:{port} -E");
             try
             {
                 AppSettings.GlobalParameters.ComPortCashDrawer = queue;
