@@ -19,7 +19,7 @@ builder.Services.AddControllers().AddNewtonsoftJson(options =>
     // Null properties are left out of every response, so members that stay null never appear as
     // JSON nulls.
     options.SerializerSettings.NullValueHandling = NullValueHandling.Ignore;
-    options.SerializerSettings.ContractResolver = new DefaultContractResolver
+    options.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver
     {
         IgnoreSerializableAttribute = true
     };

@@ -72,6 +72,7 @@ namespace DrvFRLib
         DateTime Time { get; }
 
         int Connect();
+        int Disconnect();
         int GetShortECRStatus();
         int FNGetStatus();
         int CancelCheck();

@@ -20,7 +20,7 @@ static void print_text(const char *s, const char *e, int decode)
     putchar('\n');
 }
 
-/* The bytes come without a terminating NUL: reading stops after the root element ends. */
+/* The text ends with a NUL; reading also stops after the root element ends. */
 int fenlefen_PrintFromXML(const char *xml)
 {
     const char *p = xml;

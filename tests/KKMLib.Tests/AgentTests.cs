@@ -37,10 +37,12 @@ namespace KKMLib.Tests
                 utm = utmDocument == null ? null : new KkmPrintUtm { document = utmDocument } };
         }
 
+        // A receipt printed as text has no fiscal data: its document goes as it came.
         [Theory]
-        [InlineData(200, "<A><url>u-42</url><sign>s</sign><ver>2</ver></A>", "Info")]
-        [InlineData(200, "<A><error>чек уже принят</error><ver>2</ver></A>", "Error")]
-        public async Task SaleSendsEditedDocumentToUtmAndLogsAnswer(int status, string answer, string level)
+        [InlineData(200, "<A><url>u-42</url><sign>s</sign><ver>2</ver></A>", "Info", true)]
+        [InlineData(200, "<A><error>чек уже принят</error><ver>2</ver></A>", "Error", true)]
+        [InlineData(200, "<A><url>u-43</url><sign>s</sign><ver>2</ver></A>", "Info", false)]
+        public async Task SaleSendsEditedDocumentToUtmAndLogsAnswer(int status, string answer, string level, bool fiscal)
         {
             var port = FreePort();
             var listener = new HttpListener();
@@ -53,7 +55,9 @@ namespace KKMLib.Tests
             try
             {
                 var getContext = listener.GetContextAsync();
-                var fd = dm.ProcessKKmOrder(Sale(Cheque));
+                var order = Sale(Cheque);
+                order.IsFiscal = fiscal;
+                var fd = dm.ProcessKKmOrder(order);
 
                 Assert.Same(getContext, await Task.WhenAny(getContext, Task.Delay(10000)));
                 var context = await getContext;
@@ -66,7 +70,8 @@ namespace KKMLib.Tests
                 Assert.Equal("/xml", context.Request.Url.AbsolutePath);
                 Assert.StartsWith("multipart/form-data", context.Request.ContentType);
                 Assert.Contains("xml_file", body);
-                Assert.Contains($"<ck:Date>{fd.DateTime:yyyy-MM-ddTHH:mm:ss.fff}</ck:Date><ck:Kassa>{fd.RnKkm}</ck:Kassa><ck:Shift>{fd.SessionNo}</ck:Shift><ck:Number>{fd.CheckNo}</ck:Number>", body);
+                Assert.Contains(fiscal ? $"<ck:Date>{fd.DateTime:yyyy-MM-ddTHH:mm:ss.fff}</ck:Date><ck:Kassa>{fd.RnKkm}</ck:Kassa><ck:Shift>{fd.SessionNo}</ck:Shift><ck:Number>{fd.CheckNo}</ck:Number>"
+                    : Cheque.Substring(Cheque.IndexOf("<ck:Header>")), body);
                 ElasticLogger entry = null;
                 for (var i = 0; i < 100 && entry == null; i++, Thread.Sleep(100))
                     entry = LoggerTarget.GetConcurrentElasticLogs().ToArray().FirstOrDefault(e => e.Message.StartsWith("УТМ - документ чека ") && e.Message.Contains(answer));
@@ -115,7 +120,6 @@ namespace KKMLib.Tests
                 dup2((int)file.SafeFileHandle.DangerousGetHandle(), 1);
                 try
                 {
-                    // The bytes come without a terminating NUL: the stand-in stops at the end of the root element.
                     new DeviceManager().PrintLabelXml("<?xml version=\"1.0\"?><label><name>Молоко &amp; сыр</name><price>89.90</price></label>");
                 }
                 finally

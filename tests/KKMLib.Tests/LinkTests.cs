@@ -36,8 +36,7 @@ namespace KKMLib.Tests
             LoggerTarget.SetLoggerKkmServer(true);
             using (var peer = new LinkPeer())
             {
-                var client = new WebSocketClient(new[] { $"ws://127.0.0.1:{FreePort()}/", $"ws://127.0.0.1:{peer.Port}/" }, "KKM-7",
-                    (m, ack) => { received.Add(m); ack(m.Data == "yes"); });
+                var client = new WebSocketClient(new[] { $"ws://127.0.0.1:{FreePort()}/", $"ws://127.0.0.1:{peer.Port}/" }, "KKM-7", Keep(received));
                 try
                 {
                     foreach (string n in new[] { "1", "2", "3" })
@@ -52,6 +51,11 @@ namespace KKMLib.Tests
                         && (string)j.SelectToken("DataObject.Data.Message") == text));
 
                     AssertAcknowledges(peer, received);
+                    // A message longer than the client's 8 KB buffer, with a letter across its end.
+                    string data = new string('ж', 5000);
+                    peer.Send($"{{\"UniqIdMessage\":\"u-5\",\"Data\":\"{data}\"}}");
+                    Assert.True(received.TryTake(out ResponseSample big, 5000));
+                    Assert.Equal(data, big.Data);
                     Assert.NotNull(peer.Wait(Msg("echo"), 12));
                 }
                 finally
@@ -83,6 +87,30 @@ namespace KKMLib.Tests
             Assert.Equal(new[] { 1, 2, 3 }, first.Select(d => d.Item2));
             Assert.Single(first.Select(d => d.Item3).Distinct());
             Assert.NotEqual(first[0].Item3, done.Single(d => d.Item1 == p2).Item3);
+
+            // A job that throws is passed over, and a job added just as the worker finds its queue
+            // empty still runs.
+            TaskQueue.AddTask(p1, () => throw new InvalidOperationException());
+            for (int i = 0; i < 200; i++)
+            {
+                var ran = new ManualResetEventSlim();
+                TaskQueue.AddTask(p1, () => { ran.Set(); return true; });
+                Assert.True(ran.Wait(5000), "job " + i);
+            }
+        }
+
+        // The client's callback: keeps each message, acknowledges "yes" at once and "later" only
+        // when the next message has come.
+        internal static Action<ResponseSample, Action<bool>> Keep(BlockingCollection<ResponseSample> received)
+        {
+            Action<bool> pending = null;
+            return (m, ack) =>
+            {
+                received.Add(m);
+                pending?.Invoke(true);
+                pending = m.Data == "later" ? ack : null;
+                ack(m.Data == "yes");
+            };
         }
 
         internal static void AssertAcknowledges(LinkPeer peer, BlockingCollection<ResponseSample> received)
@@ -95,6 +123,11 @@ namespace KKMLib.Tests
             Assert.Equal("yes", m.Data);
             Assert.NotNull(peer.Wait(Msg("system", 1, "u-2")));
             Assert.Null(peer.Wait(Msg("system", 1, "u-1"), 0));
+            peer.Send("{\"UniqIdMessage\":\"u-3\",\"Data\":\"later\"}");
+            peer.Send("{\"UniqIdMessage\":\"u-4\",\"Data\":\"no\"}");
+            Assert.NotNull(peer.Wait(Msg("system", 1, "u-3")));
+            Assert.Null(peer.Wait(Msg("system", 1, "u-4"), 0));
+            while (received.TryTake(out m)) { }
         }
 
         internal static Func<JObject, bool> Msg(string type, int info = 0, string data = null) =>
@@ -123,11 +156,19 @@ namespace KKMLib.Tests
             {
                 using (var peer = new LinkPeer(new X509Certificate2(Path.Combine(dir, "s.pfx"), "")))
                 {
-                    var client = new SSLSocketClient($"127.0.0.1:{peer.Port}", "KKM-8", (m, ack) => { received.Add(m); ack(m.Data == "yes"); });
+                    var client = new SSLSocketClient($"127.0.0.1:{peer.Port}", "KKM-8", LinkTests.Keep(received));
                     try
                     {
                         Assert.NotNull(peer.Wait(LinkTests.Msg("system", 0, "KKM-8")));
                         LinkTests.AssertAcknowledges(peer, received);
+                        // Two messages in one write both come; a link the server closes is opened again.
+                        peer.Send("{\"UniqIdMessage\":\"u-5\"}\n{\"UniqIdMessage\":\"u-6\"}");
+                        Assert.True(received.TryTake(out ResponseSample m, 5000));
+                        Assert.Equal("u-5", m.UniqIdMessage);
+                        Assert.True(received.TryTake(out m, 5000));
+                        Assert.Equal("u-6", m.UniqIdMessage);
+                        peer.CloseLink();
+                        Assert.True(Poll(() => peer.All(LinkTests.Msg("system", 0, "KKM-8")).Count == 2, 12));
                     }
                     finally
                     {
@@ -206,8 +247,15 @@ namespace KKMLib.Tests
             m_listener.Start();
             Task.Run(() =>
             {
-                try { Serve(m_listener.AcceptTcpClient().GetStream()); }
-                catch (Exception) { }
+                // One link at a time, for as long as the peer listens.
+                while (true)
+                {
+                    Stream s;
+                    try { s = m_listener.AcceptTcpClient().GetStream(); }
+                    catch (Exception) { return; }
+                    try { Serve(s); }
+                    catch (Exception) { }
+                }
             });
         }
 
@@ -249,8 +297,11 @@ namespace KKMLib.Tests
         public void Send(string json)
         {
             byte[] data = Encoding.UTF8.GetBytes(m_tls != null ? json + "\n" : json);
-            Write(m_link, m_tls != null ? data : new byte[] { 0x81, (byte)data.Length }.Concat(data).ToArray());
+            byte[] head = data.Length < 126 ? new byte[] { 0x81, (byte)data.Length } : new byte[] { 0x81, 126, (byte)(data.Length >> 8), (byte)data.Length };
+            Write(m_link, m_tls != null ? data : head.Concat(data).ToArray());
         }
+
+        public void CloseLink() => m_link.Dispose();
 
         private void Add(string json)
         {

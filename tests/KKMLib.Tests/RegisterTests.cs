@@ -13,6 +13,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static KKMLib.Tests.Shared;
 
@@ -169,21 +170,41 @@ namespace KKMLib.Tests
             Assert.Equal(shiftTooLong, printed.Contains("ОТКРЫТИЕ СМЕНЫ"));
         }
 
-        [Fact]
-        public void LostRegisterIsReconnected()
+        // The cable is pulled before the sale, or as the register prints the receipt it has just
+        // closed, so that it cannot tell whether the receipt closed.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void LostRegisterIsReconnected(bool atClose)
         {
             var back = new ManualResetEventSlim();
             _Dm.KkmStateChanged += (o, e) => { if (_Dm.HasKkm) back.Set(); };
+            var console = Console.Out;
             try
             {
-                Fptr.CableConnected = false;
-                Assert.Throws<DeviceIsNotConnected>(() => _Dm.ProcessKKmOrder(Water()));
+                if (atClose) Console.SetOut(new CableCutter());
+                else Fptr.CableConnected = false;
+                var sale = Task.Run(() => _Dm.ProcessKKmOrder(Water()));
+                Assert.Equal(0, Task.WaitAny(new[] { sale }, 15000));
+                Assert.IsType<DeviceIsNotConnected>(sale.Exception?.InnerException);
                 Assert.False(_Dm.HasKkm);
             }
-            finally { Fptr.CableConnected = true; }
+            finally
+            {
+                Console.SetOut(console);
+                Fptr.CableConnected = true;
+            }
 
             Assert.True(back.Wait(15000));
             Assert.NotNull(_Dm.ProcessKKmOrder(Water()));
+        }
+
+        private class CableCutter : StringWriter
+        {
+            public override void WriteLine(string value)
+            {
+                if (value.StartsWith("[ККТ]   чек №")) Fptr.CableConnected = false;
+            }
         }
 
         [Theory]

@@ -77,8 +77,8 @@ namespace Swagger.Tests
             var printed = await Printed(async () => answer = await Post("kkm/check", Receipt));
 
             Assert.True((bool)answer["success"]);
-            Assert.Equal(250m, (decimal)answer["fiscalData"]["Amount"]);
-            Assert.True((int)answer["fiscalData"]["FD"] > 0);
+            Assert.Equal(250m, (decimal)answer["fiscalData"]["amount"]);
+            Assert.True((int)answer["fiscalData"]["fd"] > 0);
             Assert.Contains("[ККТ]   Хлеб: 50.00 x 2 = 100.00", printed);
             Assert.Contains("[ККТ]   Молоко: 100.00 x 1.5 = 150.00", printed);
         }
@@ -123,7 +123,7 @@ namespace Swagger.Tests
         [Fact]
         public async Task PrintCheckByFd_ReprintsTheReceipt()
         {
-            var fd = (int)(await Post("kkm/check", Receipt))["fiscalData"]["FD"];
+            var fd = (int)(await Post("kkm/check", Receipt))["fiscalData"]["fd"];
             JObject answer = null;
             var printed = await Printed(async () => answer = await Post("print/check_by_fd", $"{{\"FD\":{fd}}}"));
 
@@ -140,8 +140,8 @@ namespace Swagger.Tests
 
             Assert.True((bool)answer["success"]);
             Assert.Contains("|ХВОСТ ЧЕКА", printed);
-            Assert.Contains($"|Чек №: {fd["CheckNo"]}  Смена №: {fd["SessionNo"]}", printed);
-            Assert.Contains($"|ФД: {fd["FD"]}  ФП: {fd["FP"]}", printed);
+            Assert.Contains($"|Чек №: {fd["checkNo"]}  Смена №: {fd["sessionNo"]}", printed);
+            Assert.Contains($"|ФД: {fd["fd"]}  ФП: {fd["fp"]}", printed);
         }
 
         [Fact]

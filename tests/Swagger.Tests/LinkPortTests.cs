@@ -24,6 +24,9 @@ namespace Swagger.Tests
                 Assert.True(Poll(() => new[] { "real2", "a2", "b2" }.All(n => File.Exists(path + n)), 5));
                 redirector.SetRealPort(path + "real1", 9600);
                 redirector.SetPort(1, path + "a1", 9600);
+                // A port that fails to open undoes the run, so it can be started again.
+                redirector.SetPort(2, path + "missing", 9600);
+                Assert.Throws<Exception>(() => redirector.Run());
                 redirector.SetPort(2, path + "b1", 9600);
                 redirector.Run();
                 using var device = Open(path + "real2");

@@ -124,11 +124,15 @@ namespace KKMLib.KKM
         {
             ExecuteCommand(a => a.closeReceipt(), "close check");
 
-            // Loops for as long as the check call itself reports an error, logging each time;
-            // there is no limit or delay, so a permanently failing call never leaves this loop.
+            // The check is repeated once a second while the call itself reports an error; a
+            // register that still does not answer after 5 tries counts as disconnected.
+            int attempts = 0;
             while (_Atol.checkDocumentClosed() < 0)
             {
                 LoggerModel.Create(LogLevel.Warn, "Драйвер Atol - не удалось закрыть чек: " + _Atol.errorDescription());
+                if (++attempts >= 5)
+                    throw new DeviceIsNotConnected();
+                Thread.Sleep(1000);
             }
 
             // The device can report success on close while the document is still open; in that
@@ -319,10 +323,11 @@ namespace KKMLib.KKM
                     if (cmd(_Atol) >= 0)
                         return;
                     lastError = _Atol.errorCode();
+                    retryOpen = lastError >= 1 && lastError <= 4;
                 }
 
                 // If the connection error persists after the retry, or retrying was disabled,
-                // callers get DeviceIsNotConnected instead of the generic exception.
+                // callers get DeviceIsNotConnected; another error from the retry is mapped below.
                 if (retryOpen)
                 {
                     throw new DeviceIsNotConnected();

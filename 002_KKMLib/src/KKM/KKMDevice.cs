@@ -38,9 +38,19 @@ namespace KKMLib.KKM
             FindPort();
             TextPrinter = new KKMTextPrinter(_Driver, CancelCurrentCheck);
 
-            KkmInfo = DeviceInfo();
+            // A failure after the connect closes it again, since no caller gets this object to
+            // dispose.
+            try
+            {
+                KkmInfo = DeviceInfo();
 
-            CancelCurrentCheck();
+                CancelCurrentCheck();
+            }
+            catch
+            {
+                _Driver.Close();
+                throw;
+            }
         }
 
         // Создаём драйвер на основе конфигурации

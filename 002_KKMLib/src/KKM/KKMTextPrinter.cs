@@ -143,7 +143,7 @@ namespace KKMLib.KKM
                 strRemain = a_left.Substring(centerLength - 2);
             }
             else
-            if (a_left.Length < centerLength - 2)
+            if (a_left.Length <= centerLength - 2)
             {
                 // Shorter names are padded to the full column width.
                 str += new string(ch, centerLength - a_left.Length);
@@ -183,7 +183,7 @@ namespace KKMLib.KKM
                 str += new string(ch, 2);
             }
             else
-            if (a_left.Length < charColumnLength - 2)
+            if (a_left.Length <= charColumnLength - 2)
             {
                 str += new string(ch, charColumnLength - a_left.Length);
             }

@@ -44,6 +44,7 @@ namespace KKMLib.KKM
 
         public void Close()
         {
+            _driver.Disconnect();
         }
 
         public bool IsCheckOpen()

@@ -129,7 +129,8 @@ namespace KKMLib.Logic
 
         public void ProcessCheckByFD(PrintCheckByFD request)
         {
-            KKM.RepeatCheckByNumber(request.FD);
+            lock (_kkmLock)
+                KKM.RepeatCheckByNumber(request.FD);
         }
 
         public void ProcessKKMPrintNoFiscalData<T>(Printer.TemplateValues a_values, T a_template)
@@ -152,6 +153,7 @@ namespace KKMLib.Logic
                 catch (DeviceIsNotConnected)
                 {
                     LoggerModel.Create(NLog.LogLevel.Error, $"ККМ менеджер устройств - ошибка печати многострочного текста (DeviceIsNotConnected)", "");
+                    KKM.Dispose();
                     KKM = null;
                     KkmStateChanged?.Invoke(this, null);
                     StartReconnectThread();
@@ -182,6 +184,7 @@ namespace KKMLib.Logic
                 catch (DeviceIsNotConnected)
                 {
                     LoggerModel.Create(NLog.LogLevel.Error, $"ККМ менеджер устройств - в процессе работы с чеком возникла ошибка (DeviceIsNotConnected)", "");
+                    KKM.Dispose();
                     KKM = null;
                     KkmStateChanged?.Invoke(this, null);
                     StartReconnectThread();
@@ -417,7 +420,10 @@ namespace KKMLib.Logic
             /// RefreshLink перед отправкой прикрепляет док-т УТМ к сообщению
             if (!string.IsNullOrEmpty(order.utm?.document))
             {
-                order.utm.document = EditDocument(result, order.utm.document);
+                // Only a fiscal receipt has the register's data; any other print leaves the
+                // document as it came.
+                if (result != null)
+                    order.utm.document = EditDocument(result, order.utm.document);
                 // Needs an agent; SetAgent must have been called before orders that carry a UTM
                 // document arrive.
                 _Agent.StartUtmDocumentCheck(order.utm);

@@ -12,13 +12,13 @@ namespace KKMLib.Logic
     public static class FenlefenWin32
     {
         /// <summary>
-        /// Passes the XML to the native printer library as UTF-8 bytes. The result is always true,
-        /// whatever the library does.
+        /// Passes the XML to the native printer library as a zero-terminated ANSI string. The result
+        /// is always true, whatever the library does.
         /// </summary>
         public static bool PrintFromXml(string xml)
         {
             LoggerModel.Create(LogLevel.Debug, $"FenlefenWin32Lib - печать через библиотеку: {xml}");
-            FenlefenWin32Interop.PrintFromXML(System.Text.Encoding.UTF8.GetBytes(xml));
+            FenlefenWin32Interop.PrintFromXML(xml);
 
             return true;
         }

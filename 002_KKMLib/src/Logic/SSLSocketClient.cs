@@ -31,7 +31,9 @@ namespace KKMLib.Logic
         private readonly string m_kkm;
         private readonly Action<ResponseSample, Action<bool>> d_MessageReceivedCallback;
         private Thread m_thread;
-        private string m_uniqIdMessage = "";
+        private readonly object m_lockSend = new object();
+        private readonly StringBuilder m_messageData = new StringBuilder();
+        private readonly Decoder m_decoder = Encoding.UTF8.GetDecoder();
 
         public event EventHandler<bool> e_StatusConnected;
 
@@ -114,12 +116,15 @@ namespace KKMLib.Logic
 
         /// <summary>
         /// Reads messages until the stream stops being readable. An IOException, such as a dropped
-        /// socket, ends the session quietly.
+        /// socket or the peer closing the link, ends the session quietly.
         /// </summary>
         private void ReceiveMessage()
         {
             try
             {
+                // Bytes left from the previous session belong to no message of this one.
+                m_messageData.Clear();
+                m_decoder.Reset();
                 while (true)
                 {
                     if (!m_sslStream.CanRead) break;
@@ -143,54 +148,58 @@ namespace KKMLib.Logic
             if (a_message == null)
                 return;
 
-            // Only the id of the latest message is kept. If a second message arrives before the
-            // first callback reports back, the acknowledgement carries the newer id.
-            m_uniqIdMessage = a_message.UniqIdMessage;
-            d_MessageReceivedCallback(a_message, ProcessResult);
+            // Each callback acknowledges its own message's id, however late it reports back.
+            d_MessageReceivedCallback(a_message, a_result => ProcessResult(a_result, a_message.UniqIdMessage));
         }
 
         /// <summary>
         /// Acknowledges the message id with a "system" request, Info 1, when the callback reports
         /// success. A false result sends nothing.
         /// </summary>
-        private void ProcessResult(bool a_result)
+        private void ProcessResult(bool a_result, string a_uniqIdMessage)
         {
             if (!a_result) return;
             RequestSample l_request = new RequestSample
             {
                 Type = "system",
                 Info = 1,
-                DataString = m_uniqIdMessage
+                DataString = a_uniqIdMessage
             };
             SendMessage(l_request);
         }
 
         /// <summary>
-        /// Collects bytes until a newline appears or the peer closes (Read returns 0). The one
-        /// decoder carries partial UTF-8 sequences across 2048-byte chunks.
+        /// Collects bytes until a newline appears or the peer closes (Read returns 0), and takes
+        /// one message up to the newline; what follows it waits for the next call. The one decoder
+        /// carries partial UTF-8 sequences across 2048-byte chunks.
         /// </summary>
         private ResponseSample ReadMessage(SslStream sslStream)
         {
             ResponseSample l_returnValue = null;
             byte[] l_buffer = new byte[2048];
-            StringBuilder l_messageData = new StringBuilder();
             int l_bytes = -1;
-            Decoder l_decoder = Encoding.UTF8.GetDecoder();
-            do
+            while (m_messageData.ToString().IndexOf("\n") == -1 && l_bytes != 0)
             {
                 l_bytes = sslStream.Read(l_buffer, 0, l_buffer.Length);
-                char[] l_chars = new char[l_decoder.GetCharCount(l_buffer, 0, l_bytes)];
-                l_decoder.GetChars(l_buffer, 0, l_bytes, l_chars, 0);
-                l_messageData.Append(l_chars);
-            } while (l_messageData.ToString().IndexOf("\n") == -1 && l_bytes != 0);
+                char[] l_chars = new char[m_decoder.GetCharCount(l_buffer, 0, l_bytes)];
+                m_decoder.GetChars(l_buffer, 0, l_bytes, l_chars, 0);
+                m_messageData.Append(l_chars);
+            }
 
-            if (l_messageData.ToString() != "")
+            // The peer has closed the link and nothing is left to read.
+            if (m_messageData.Length == 0)
+                throw new EndOfStreamException();
+
+            int l_end = m_messageData.ToString().IndexOf("\n");
+            string l_messageData = m_messageData.ToString(0, l_end == -1 ? m_messageData.Length : l_end);
+            m_messageData.Remove(0, l_end == -1 ? m_messageData.Length : l_end + 1);
+
+            if (l_messageData != "")
             {
                 try
                 {
-                    // Malformed JSON yields null, which the caller skips. An empty read from a
-                    // closed stream also yields null.
-                    l_returnValue = JsonConvert.DeserializeObject<ResponseSample>(l_messageData.ToString());
+                    // Malformed JSON yields null, which the caller skips.
+                    l_returnValue = JsonConvert.DeserializeObject<ResponseSample>(l_messageData);
                 }
                 catch (Exception)
                 {
@@ -265,8 +274,8 @@ namespace KKMLib.Logic
         }
 
         /// <summary>
-        /// Appends "\n" as the frame delimiter that ReadMessage expects. Sends are not serialized,
-        /// so the timer thread and callback threads can write at the same time.
+        /// Appends "\n" as the frame delimiter that ReadMessage expects. The lock serializes sends
+        /// from the timer, the callbacks and the registration.
         /// </summary>
         public void SendMessage(RequestSample a_message)
         {
@@ -286,7 +295,8 @@ namespace KKMLib.Logic
             if (m_sslStream != null)
             {
                 byte[] l_message_bytes = Encoding.UTF8.GetBytes(l_message);
-                m_sslStream.Write(l_message_bytes, 0, l_message_bytes.Length);
+                lock (m_lockSend)
+                    m_sslStream.Write(l_message_bytes, 0, l_message_bytes.Length);
             }
         }
 

@@ -42,8 +42,8 @@ namespace KKMLib.Logic
 
             lock (_Threads)
             {
-                // The thread is restarted when it is dead. A worker that has just found its queue
-                // empty but is still alive can miss a new task until the next AddTask.
+                // The thread is restarted when it is dead or gone. A worker that finds its queue
+                // empty leaves the list under the queue lock, so it never misses a task added here.
                 if (!_Threads.ContainsKey(threadId) || !_Threads[threadId].IsAlive)
                 {
                     _Threads[threadId] = new Thread(WorkThread);
@@ -59,9 +59,15 @@ namespace KKMLib.Logic
             Func<bool> task;
             while ((task = GetTask(_task)) != null)
             {
-                // The bool result is ignored, and an exception thrown by a job ends this worker
-                // thread.
-                task();
+                // The bool result is ignored; a job that throws is logged and the next one runs.
+                try
+                {
+                    task();
+                }
+                catch (Exception ex)
+                {
+                    LoggerModel.Create(LogLevel.Error, $"Задача очереди сообщений - ошибка выполнения задачи: {ex}");
+                }
             }
             LoggerModel.Create(LogLevel.Debug, $"Задача очереди сообщений - остановка потока");
         }
@@ -73,6 +79,8 @@ namespace KKMLib.Logic
             {
                 if (tasks.Count > 0)
                     return tasks.Dequeue();
+                lock (_Threads)
+                    _Threads.Remove(_Tasks.First(o => o.Value == tasks).Key);
                 return null;
             }
         }

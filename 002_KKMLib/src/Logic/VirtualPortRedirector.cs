@@ -18,6 +18,12 @@ namespace KKMLib.Logic
 
         private DataTransfer _currentDataTransfer;
 
+        /// <summary>
+        /// Held by the ports' data events and the timer while they read or change the owner and
+        /// the transfers.
+        /// </summary>
+        private readonly object _lock = new object();
+
         private SerialPort _realPort = new SerialPort();
         private Dictionary<int, SerialPort> _virtualPorts = new Dictionary<int, SerialPort>();
         private Dictionary<int, DataTransfer> _transferQueue = new Dictionary<int, DataTransfer>();
@@ -45,11 +51,21 @@ namespace KKMLib.Logic
                 OpenPort(_realPort);
                 _realPort.DataReceived += realPort_DataReceived;
 
-                foreach (KeyValuePair<int, SerialPort> port in _virtualPorts)
+                try
                 {
-                    SerialPort port2 = port.Value;
-                    OpenPort(port2);
-                    port2.DataReceived += virtualPort_DataReceived;
+                    foreach (KeyValuePair<int, SerialPort> port in _virtualPorts)
+                    {
+                        SerialPort port2 = port.Value;
+                        OpenPort(port2);
+                        port2.DataReceived += virtualPort_DataReceived;
+                    }
+                }
+                catch (Exception)
+                {
+                    // Stop closes the real port and the virtual ports opened so far.
+                    IsRun = true;
+                    Stop();
+                    throw;
                 }
 
                 IsRun = true;
@@ -101,28 +117,35 @@ namespace KKMLib.Logic
 
         private void virtualPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            SerialPort senderPort = (SerialPort)sender;
-            DataTransfer dt = GetDataTransferByPort(senderPort);
-            byte[] inData = ReadPortData(senderPort);
-            dt.AddPortData(inData);
+            lock (_lock)
+            {
+                SerialPort senderPort = (SerialPort)sender;
+                DataTransfer dt = GetDataTransferByPort(senderPort);
+                byte[] inData = ReadPortData(senderPort);
+                dt.AddPortData(inData);
 
-            // The first virtual port to send becomes the owner. Data from other ports only queues
-            // in their own DataTransfer.
-            if (_currentDataTransfer == null) _currentDataTransfer = dt;
-            // Each new input from the owner resets its idle time, which keeps its ownership alive.
-            if (_currentDataTransfer == dt) _currentDataTransfer.resetTime();
+                // The first virtual port to send becomes the owner. Data from other ports only
+                // queues in their own DataTransfer.
+                if (_currentDataTransfer == null) _currentDataTransfer = dt;
+                // Each new input from the owner resets its idle time, which keeps its ownership
+                // alive.
+                if (_currentDataTransfer == dt) _currentDataTransfer.resetTime();
 
-            CheckQueue();
+                CheckQueue();
+            }
         }
 
         private void realPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             // Device replies go to the current owner only. With no owner, bytes are left unread in
             // the real port's buffer.
-            if (_currentDataTransfer != null)
+            lock (_lock)
             {
-                SendData(_currentDataTransfer.Port, ReadPortData(_realPort));
-                CheckQueue();
+                if (_currentDataTransfer != null)
+                {
+                    SendData(_currentDataTransfer.Port, ReadPortData(_realPort));
+                    CheckQueue();
+                }
             }
         }
 
@@ -160,19 +183,22 @@ namespace KKMLib.Logic
         /// </summary>
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (_currentDataTransfer != null)
+            lock (_lock)
             {
-                _currentDataTransfer.increaseTime();
-                if (_currentDataTransfer.IsComplete)
+                if (_currentDataTransfer != null)
                 {
-                    _transferQueue.Remove(_currentDataTransfer.portId);
-                    _currentDataTransfer = null;
-
-                    foreach (KeyValuePair<int, DataTransfer> dt in _transferQueue)
+                    _currentDataTransfer.increaseTime();
+                    if (_currentDataTransfer.IsComplete)
                     {
-                        _currentDataTransfer = dt.Value;
-                        CheckQueue();
-                        break;
+                        _transferQueue.Remove(_currentDataTransfer.portId);
+                        _currentDataTransfer = null;
+
+                        foreach (KeyValuePair<int, DataTransfer> dt in _transferQueue)
+                        {
+                            _currentDataTransfer = dt.Value;
+                            CheckQueue();
+                            break;
+                        }
                     }
                 }
             }

@@ -38,7 +38,6 @@ namespace KKMLib.Logic
         public event EventHandler<bool> e_StatusConnected;
 
         private static readonly Logger m_logger = LogManager.GetCurrentClassLogger();
-        private string m_uniqIdMessage = "";
 
         public WebSocketClient(string[] a_uri, string a_kkm, Action<ResponseSample, Action<bool>> a_messageReceivedCallback)
         {
@@ -266,13 +265,16 @@ namespace KKMLib.Logic
             var buffer = new ArraySegment<byte>(new byte[8192]);
             WebSocketReceiveResult result;
             StringBuilder messageData = new StringBuilder();
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             do
             {
-                // Blocks on the async receive. Each frame is decoded separately, so a multibyte
-                // character split across frames comes out garbled.
+                // Blocks on the async receive. The one decoder carries a multibyte character split
+                // across chunks over to the next one.
                 result = Task.Run(() => m_client.ReceiveAsync(buffer, CancellationToken.None)).Result;
 
-                var str = Encoding.UTF8.GetString(buffer.Array, 0, result.Count);
+                char[] chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
+                decoder.GetChars(buffer.Array, 0, result.Count, chars, 0);
+                var str = new string(chars);
 
                 if (result.CloseStatus.HasValue)
                 {
@@ -334,18 +336,18 @@ namespace KKMLib.Logic
             if (a_message == null)
                 return;
 
-            m_uniqIdMessage = a_message.UniqIdMessage;
-            d_MessageReceivedCallback(a_message, ProcessResult);
+            // Each callback acknowledges its own message's id, however late it reports back.
+            d_MessageReceivedCallback(a_message, a_result => ProcessResult(a_result, a_message.UniqIdMessage));
         }
 
-        private void ProcessResult(bool a_result)
+        private void ProcessResult(bool a_result, string a_uniqIdMessage)
         {
             if (!a_result) return;
             RequestSample l_request = new RequestSample
             {
                 Type = "system",
                 Info = 1,
-                DataString = m_uniqIdMessage
+                DataString = a_uniqIdMessage
             };
             SendMessage(l_request);
         }
