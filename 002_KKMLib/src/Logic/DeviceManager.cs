@@ -145,10 +145,12 @@ namespace KKMLib.Logic
                 {
                     LoggerModel.Create(NLog.LogLevel.Warn, $"ККМ менеджер устройств - ошибка печати многострочного текста (AnotherCheckOpenException): {e}", "");
                     KKM.CancelCurrentCheck();
+                    throw;
                 }
                 catch (ToLongSessionException)
                 {
                     LoggerModel.Create(NLog.LogLevel.Warn, $"ККМ менеджер устройств - ошибка печати многострочного текста (ToLongSessionException)", "");
+                    throw;
                 }
                 catch (DeviceIsNotConnected)
                 {

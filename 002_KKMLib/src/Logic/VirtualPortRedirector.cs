@@ -137,13 +137,14 @@ namespace KKMLib.Logic
 
         private void realPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // Device replies go to the current owner only. With no owner, bytes are left unread in
-            // the real port's buffer.
+            // Device replies go to the current owner only. With no owner, the bytes are read and
+            // dropped, so the next owner gets none of them.
             lock (_lock)
             {
+                byte[] inData = ReadPortData(_realPort);
                 if (_currentDataTransfer != null)
                 {
-                    SendData(_currentDataTransfer.Port, ReadPortData(_realPort));
+                    SendData(_currentDataTransfer.Port, inData);
                     CheckQueue();
                 }
             }
@@ -210,11 +211,9 @@ namespace KKMLib.Logic
             {
                 port.Open();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Every open failure is reported as "port busy", and the original exception is
-                // discarded.
-                throw new Exception($"Порт {port.PortName} занят");
+                throw new Exception($"Порт {port.PortName} не открыт: {e.Message}", e);
             }
         }
 
@@ -226,9 +225,9 @@ namespace KKMLib.Logic
                 port.PortName = portName;
                 port.BaudRate = baudRate;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                throw new Exception($"Порт {port.PortName} занят");
+                throw new Exception($"Порт {portName} не установлен: {e.Message}", e);
             }
         }
 
