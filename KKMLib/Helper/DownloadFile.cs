@@ -19,12 +19,11 @@ namespace KKMLib.Helper
         public static string DownloadAndGetFullPath(string url)
         {
             var fullFileName = string.Empty;
-            var lower = url;
             // Only values that contain "://" are treated as URLs; anything else is a file name
             // under Resources.
-            if (lower.Contains("://"))
+            if (url.Contains("://"))
             {
-                var fileName = GetFileNameFromUrl(lower);
+                var fileName = GetFileNameFromUrl(url);
                 if (string.IsNullOrEmpty(fileName))
                 {
                     _Logger.Error("Не удалось получить имя файла из URL");
@@ -91,11 +90,11 @@ namespace KKMLib.Helper
             // An empty string is returned when the file is not on disk after all of this.
             if (File.Exists(fullFileName))
             {
-                _Logger.Debug($"Файл существует: {lower}");
+                _Logger.Debug($"Файл существует: {url}");
             }
             else
             {
-                _Logger.Error($"Файл не существует: {lower}");
+                _Logger.Error($"Файл не существует: {url}");
                 fullFileName = string.Empty;
             }
 

@@ -509,8 +509,7 @@ namespace KKMLib.KKM
             _Atol.setParam(65760, mark);
 
             //проверенный код маркировки для передачи в чек
-            uint markingCodeStatus = 0;
-            _Atol.setParam(65852, markingCodeStatus);
+            _Atol.setParam(65852, 0u);
 
             // The status and validation result are set again after acceptance because they must
             // travel with the item registration that follows, not with the validation request.
@@ -719,7 +718,7 @@ namespace KKMLib.KKM
         public int GetCharLineLength()
         {
             _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, 47u);
-            _Atol.setParam(65539, (uint)FONT_NORMAL);
+            _Atol.setParam(65539, FONT_NORMAL);
             _Atol.queryData();
 
             int chars = (int)_Atol.getParamInt(65601);

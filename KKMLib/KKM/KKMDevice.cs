@@ -446,7 +446,7 @@ namespace KKMLib.KKM
                     decimal itemDiscount = (isProperDiscount ? discountAmount / count : price * discountRate); // расчет пропорции скидки
 
                     // Truncates the per-unit discount to whole kopecks; e.g. 3.337 becomes 3.33.
-                    decimal cpItemDiscount = Floor(itemDiscount * 100) * (decimal)0.01; // расчет копеек из получившегося результата по строке
+                    decimal cpItemDiscount = Floor(itemDiscount * 100) * 0.01m; // расчет копеек из получившегося результата по строке
 
                     // The discount does not split into whole kopecks per unit, so the line is
                     // registered as one unit at its discounted line sum, and the quantity is moved
@@ -732,9 +732,7 @@ namespace KKMLib.KKM
             if (string.IsNullOrEmpty(task.OrderNo))
                 return;
 
-            string printedNo = task.OrderNo;
-
-            TextPrinter.PrintString("ЗАКАЗ № " + printedNo, KKMCommon.Messages.KKmPrintStringAlign.Left);
+            TextPrinter.PrintString("ЗАКАЗ № " + task.OrderNo, KKMCommon.Messages.KKmPrintStringAlign.Left);
         }
 
         private void PrintFullDocNo(KkmPrint task)
@@ -756,7 +754,7 @@ namespace KKMLib.KKM
         {
             int cashNumber;
             if (task.CheckNo.HasValue)
-                cashNumber = (int)((task.CheckNo.Value - _Rnd.Next(5, 20)) % 10000);
+                cashNumber = (task.CheckNo.Value - _Rnd.Next(5, 20)) % 10000;
             else
                 cashNumber = _Rnd.Next(9999);
 
@@ -923,7 +921,6 @@ namespace KKMLib.KKM
             try
             {
                 Byte[] bytes = new byte[] { 0x1B, 0x70, 0x00, 0x19, 0xFA };
-                string printerName = namePrinter;
 
                 // Unmanaged buffer for the raw send. If SendBytesToPrinter throws, it is not
                 // freed.
@@ -931,7 +928,7 @@ namespace KKMLib.KKM
 
                 Marshal.Copy(bytes, 0, pBytes, bytes.Length);
 
-                bool result = RawPrinterHelper.SendBytesToPrinter(printerName, pBytes, bytes.Length);
+                bool result = RawPrinterHelper.SendBytesToPrinter(namePrinter, pBytes, bytes.Length);
 
                 Marshal.FreeHGlobal(pBytes);
 

@@ -131,8 +131,6 @@ namespace KKMLib.KKM
             var pos3 = (CharLineLength - centerLength) / 2;
             string str = a_left;
             string strRemain = "";
-            string str2 = a_center;
-            string str3 = a_right;
             char ch = ' ';
             // A long name is cut to leave two spaces before the next column, and the rest is
             // printed on a line of its own below.
@@ -148,12 +146,12 @@ namespace KKMLib.KKM
                 // Shorter names are padded to the full column width.
                 str += new string(ch, centerLength - a_left.Length);
             }
-            str += str2;
-            if (str2.Length < pos3)
+            str += a_center;
+            if (a_center.Length < pos3)
             {
-                str += new string(ch, pos3 - str2.Length);
+                str += new string(ch, pos3 - a_center.Length);
             }
-            str += str3;
+            str += a_right;
             PrintString(str, bold: a_bold);
             if (strRemain != "")
             {
@@ -169,11 +167,8 @@ namespace KKMLib.KKM
         /// </summary>
         public void PrintTextFixPosition(string a_left, string a_center, string a_right, bool a_bold = false)
         {
-            var len = GetCharLineLength();
             var charColumnLength = GetCharLineLength() / 3;
             string str = a_left;
-            string str2 = a_center;
-            string str3 = a_right;
             char ch = ' ';
             // Each column is a third of the line; text longer than that minus two is cut and
             // followed by two spaces.
@@ -187,15 +182,15 @@ namespace KKMLib.KKM
             {
                 str += new string(ch, charColumnLength - a_left.Length);
             }
-            str += str2;
-            if (str2.Length < charColumnLength)
+            str += a_center;
+            if (a_center.Length < charColumnLength)
             {
-                str += new string(ch, charColumnLength - str2.Length);
+                str += new string(ch, charColumnLength - a_center.Length);
             }
-            str += str3;
-            if (str3.Length < charColumnLength)
+            str += a_right;
+            if (a_right.Length < charColumnLength)
             {
-                str += new string(ch, charColumnLength - str3.Length);
+                str += new string(ch, charColumnLength - a_right.Length);
             }
             PrintString(str, bold: a_bold);
         }

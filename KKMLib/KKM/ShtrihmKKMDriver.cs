@@ -479,8 +479,7 @@ namespace KKMLib.KKM
 
         public KkmInfo DeviceInfo()
         {
-            var info = new KkmInfo();
-            return info;
+            return new KkmInfo();
         }
         //Служебное изъятие: Команда AZO-AII - Для возможности проведения чеков коррекции
         public void cashOutcome(decimal LIBFPTR_PARAM_SUM)

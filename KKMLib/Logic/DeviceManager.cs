@@ -237,8 +237,7 @@ namespace KKMLib.Logic
             lock (_kkmLock)
             {
                 if (KKM == null) return null;
-                KkmInfo result = KKM.DeviceInfo();
-                return result;
+                return KKM.DeviceInfo();
             }
         }
 
@@ -398,8 +397,6 @@ namespace KKMLib.Logic
             }
             else
             {
-                var json = Newtonsoft.Json.JsonConvert.SerializeObject(order);
-
                 if (IsFiscalCheck(order))
                 {
                     if (order.IsReturn)

@@ -55,9 +55,8 @@ namespace KKMLib.Logic
                 {
                     foreach (KeyValuePair<int, SerialPort> port in _virtualPorts)
                     {
-                        SerialPort port2 = port.Value;
-                        OpenPort(port2);
-                        port2.DataReceived += virtualPort_DataReceived;
+                        OpenPort(port.Value);
+                        port.Value.DataReceived += virtualPort_DataReceived;
                     }
                 }
                 catch (Exception)
@@ -81,9 +80,8 @@ namespace KKMLib.Logic
 
                 foreach (KeyValuePair<int, SerialPort> port in _virtualPorts)
                 {
-                    SerialPort port2 = port.Value;
-                    port2.DataReceived -= virtualPort_DataReceived;
-                    port2.Close();
+                    port.Value.DataReceived -= virtualPort_DataReceived;
+                    port.Value.Close();
                 }
 
                 IsRun = false;
