@@ -240,7 +240,7 @@ namespace KKMLib.KKM
         /// Each payment type is registered only when its amount is positive, so zero or negative
         /// amounts add no payment line.
         /// </summary>
-        public void WriteCheckTotals(decimal cashAmount, decimal cachlessAmount, decimal prepaymentAmount)
+        public void WriteCheckTotals(decimal cashAmount, decimal cashlessAmount, decimal prepaymentAmount)
         {
             //первый вариант - оплата наличными
             if (cashAmount > 0)
@@ -251,10 +251,10 @@ namespace KKMLib.KKM
             }
 
             //второй вариант - оплата картой
-            if (cachlessAmount > 0)
+            if (cashlessAmount > 0)
             {
                 _Atol.setParam(Constants.LIBFPTR_PARAM_PAYMENT_TYPE, Constants.LIBFPTR_PT_ELECTRONICALLY);
-                _Atol.setParam(Constants.LIBFPTR_PARAM_PAYMENT_SUM, (double)cachlessAmount);
+                _Atol.setParam(Constants.LIBFPTR_PARAM_PAYMENT_SUM, (double)cashlessAmount);
                 ExecuteCommand(a => a.payment(), "payment cashless");
             }
 
@@ -405,7 +405,7 @@ namespace KKMLib.KKM
         //ФФД 1.2
         private void WriteMarkingCodeNewFfd(OrderItem item, string mark)
         {
-            uint markeingCodeStatus = 2u;
+            uint markingCodeStatus = 2u;
             LoggerModel.Create(LogLevel.Debug, string.Format("Драйвер Atol - (ФФД 1.2) запуск проверки кода маркированного товара: {0}, наименование товара: {1}, количество товара: {2}, цена товара: {3}"
                 , mark, item.Name, (double)item.Count, (double)item.Price));
             // The first validation attempt may fail because a previous code's check is still
@@ -413,13 +413,13 @@ namespace KKMLib.KKM
             // and any other failure propagates to the caller.
             try
             {
-                BeginMarkinCodeValidation(item, mark, markeingCodeStatus);
+                BeginMarkingCodeValidation(item, mark, markingCodeStatus);
             }
             catch (MarkingCodeValidationInProcessException)
             {
                 //отменяем незавершенную проверку предыдущего кода маркировки и запускаем проверку заново
                 ExecuteCommand(a => a.cancelMarkingCodeValidation(), "cancelMarkingCodeValidation");
-                BeginMarkinCodeValidation(item, mark, markeingCodeStatus);
+                BeginMarkingCodeValidation(item, mark, markingCodeStatus);
             }
 
             bool isMarkingCodeResult = false;
@@ -469,17 +469,17 @@ namespace KKMLib.KKM
                 }
                 else
                 {
-                    string refomatMark = HttpServer.ReplaceCyrillicWithLatin(mark, HttpServer.CyrillicToLatinMap);
-                    LoggerModel.Create(LogLevel.Debug, "Драйвер Atol - (ФФД 1.2) SCANNER_BUG попытка заменить код товара из-за проблем выбора раскладки клавиатуры, результат конвертирования: " + refomatMark);
+                    string reformatMark = HttpServer.ReplaceCyrillicWithLatin(mark, HttpServer.CyrillicToLatinMap);
+                    LoggerModel.Create(LogLevel.Debug, "Драйвер Atol - (ФФД 1.2) SCANNER_BUG попытка заменить код товара из-за проблем выбора раскладки клавиатуры, результат конвертирования: " + reformatMark);
                     try
                     {
-                        BeginMarkinCodeValidation(item, refomatMark, markeingCodeStatus);
+                        BeginMarkingCodeValidation(item, reformatMark, markingCodeStatus);
                     }
                     catch (MarkingCodeValidationInProcessException)
                     {
                         //отменяем незавершенную проверку предыдущего кода маркировки и запускаем проверку заново
                         ExecuteCommand(a => a.cancelMarkingCodeValidation(), "cancelMarkingCodeValidation");
-                        BeginMarkinCodeValidation(item, refomatMark, markeingCodeStatus);
+                        BeginMarkingCodeValidation(item, reformatMark, markingCodeStatus);
                     }
 
                     //проверка на доступность ответа по новому коду маркировки
@@ -497,7 +497,7 @@ namespace KKMLib.KKM
                     //получение результата проверки нового кода маркировки
                     markingCodeValidationResult = _Atol.getParamInt(65886);
                     //обновление кода маркировки
-                    mark = refomatMark;
+                    mark = reformatMark;
                     LoggerModel.Create(LogLevel.Debug, string.Format("Драйвер Atol - (ФФД 1.2) SCANNER_BUG завершение проверки кода маркировки, результат: {0}", markingCodeValidationResult));
                 }
             }
@@ -513,7 +513,7 @@ namespace KKMLib.KKM
 
             // The status and validation result are set again after acceptance because they must
             // travel with the item registration that follows, not with the validation request.
-            _Atol.setParam(65846, markeingCodeStatus);
+            _Atol.setParam(65846, markingCodeStatus);
             _Atol.setParam(65886, markingCodeValidationResult);
         }
 
@@ -523,19 +523,19 @@ namespace KKMLib.KKM
             // Takes the low byte of each UTF-16 character, which yields one byte per character for
             // codes made of single-byte characters; characters above that range lose their high
             // byte.
-            byte[] array = Encoding.Unicode.GetBytes(mark);
-            byte[] array2 = new byte[array.Length / 2];
-            for (int i = 0; i < array.Length / 2; i++)
+            byte[] unicodeBytes = Encoding.Unicode.GetBytes(mark);
+            byte[] markBytes = new byte[unicodeBytes.Length / 2];
+            for (int i = 0; i < unicodeBytes.Length / 2; i++)
             {
-                array2[i] = array[i * 2];
+                markBytes[i] = unicodeBytes[i * 2];
             }
-            LoggerModel.Create(LogLevel.Debug, string.Format("Драйвер Atol - (ФФД <= 1.1) маркированный товар, код товара: {0}, длинна кода: {1}", mark, array2.Length));
-            _Atol.setParam(65760, array2);
+            LoggerModel.Create(LogLevel.Debug, string.Format("Драйвер Atol - (ФФД <= 1.1) маркированный товар, код товара: {0}, длинна кода: {1}", mark, markBytes.Length));
+            _Atol.setParam(65760, markBytes);
             _Atol.setParam(65826, 0u);
         }
 
         //запуск начала проверки кода маркировки на ККМ
-        private void BeginMarkinCodeValidation(OrderItem item, string mark, uint status)
+        private void BeginMarkingCodeValidation(OrderItem item, string mark, uint status)
         {
             //режим обработки кода маркировки
             _Atol.setParam(65826, 256u); //0x00000100
@@ -823,11 +823,11 @@ namespace KKMLib.KKM
             };
         }
 
-        public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
+        public void cashOutcome(decimal paymentAmount)
         {
             // Convert.ToInt32 rounds to the nearest integer with ties to even, so 10.5 becomes 10
             // and 11.5 becomes 12.
-            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, Convert.ToInt32(LIBFPTR_PARAM_SUM));
+            _Atol.setParam(Constants.LIBFPTR_PARAM_SUM, Convert.ToInt32(paymentAmount));
             _Atol.cashOutcome();
         }
 

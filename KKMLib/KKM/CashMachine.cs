@@ -23,8 +23,8 @@ namespace KKMLib.KKM
         /// The operation name is appended to the message so the log tells which call hit the wrong
         /// device mode.
         /// </summary>
-        public InvalidModeException(string opertion)
-            : base("Не  поддерживается  в данном  режиме устройства " + opertion)
+        public InvalidModeException(string operation)
+            : base("Не  поддерживается  в данном  режиме устройства " + operation)
         { }
     }
     /// <summary>

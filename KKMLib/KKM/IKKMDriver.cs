@@ -138,9 +138,9 @@ namespace KKMLib.KKM
         void PrintCheckCorrection(decimal amount, DateTime checkDate, string cashierName, bool isCash);
         KkmInfo DeviceInfo();
         /// <summary>
-        /// The amount of cash taken out of the drawer, not a parameter identifier.
+        /// The amount of cash taken out of the drawer.
         /// </summary>
-        void cashOutcome(decimal LIBFPTR_PARAM_SUM);
+        void cashOutcome(decimal paymentAmount);
         void cashIncome(decimal paymentAmount);
     }
 

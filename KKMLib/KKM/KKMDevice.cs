@@ -601,7 +601,7 @@ namespace KKMLib.KKM
 
                 PrintPaymentInfo(task, "ВСЕГО ОПЛАЧЕНО");
 
-                PrintDepartmentRkevesits(task);
+                PrintDepartmentRequisites(task);
             }
             else
             {
@@ -671,7 +671,7 @@ namespace KKMLib.KKM
             TextPrinter.PrintString(" ", KKMCommon.Messages.KKmPrintStringAlign.Left);
         }
 
-        private void PrintDepartmentRkevesits(KkmPrint task)
+        private void PrintDepartmentRequisites(KkmPrint task)
         {
             TextPrinter.PrintLeftAndRigth("Сумма без НДС", FormatMoney(task.TotalAmount - task.DiscountAmount));
 
@@ -820,7 +820,7 @@ namespace KKMLib.KKM
             CancelCurrentCheck();
             _Driver.SetCachierName(cashierName);
 
-            _Driver.PrintReport(closeSession, IsElectrincZReport);
+            _Driver.PrintReport(closeSession, IsElectronicZReport);
 
             // The drawer is opened after an X report only, never after a Z report.
             if (CashDrawerControl && !closeSession) // при снятии xотчета
@@ -837,7 +837,7 @@ namespace KKMLib.KKM
                 AppSettings.QueueNotifyHandler("Ошибка печати чека.");
         }
 
-        private bool IsElectrincZReport
+        private bool IsElectronicZReport
         {
             get
             {

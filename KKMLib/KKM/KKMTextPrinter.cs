@@ -112,11 +112,11 @@ namespace KKMLib.KKM
         /// </summary>
         public void PrintLargeTextLeftAndRightThird(string a_left, string a_center, string a_right)
         {
-            var lineLenth = GetCharLineLength();
+            var lineLength = GetCharLineLength();
             // Each column gets a third of the line, and the gap is sized against the neighbouring
             // column. At width 50 the left and center texts share 16 characters.
-            var str = a_left + new string(' ', Math.Max(0, lineLenth / 3 - (a_center.Length) - (a_left.Length))) + a_center;
-            str = str + new string(' ', Math.Max(0, lineLenth / 3 - (a_right.Length) - (a_center.Length))) + a_right;
+            var str = a_left + new string(' ', Math.Max(0, lineLength / 3 - (a_center.Length) - (a_left.Length))) + a_center;
+            str = str + new string(' ', Math.Max(0, lineLength / 3 - (a_right.Length) - (a_center.Length))) + a_right;
 
             PrintLargeText(str);
             

@@ -83,10 +83,10 @@ namespace KKMLib.KKM
                 case CheckType.Return: _driver.CheckType = 2; break;
             }
 
-            bool hasEemail = !string.IsNullOrEmpty(email);
+            bool hasEmail = !string.IsNullOrEmpty(email);
             // The customer address is sent whenever a receipt is electronic, even when the address
             // is empty.
-            if (IsElectronicCheck || hasEemail)
+            if (IsElectronicCheck || hasEmail)
             {
                 _driver.CustomerEmail = email;
                 _driver.FNSendCustomerEmail();
@@ -337,7 +337,7 @@ namespace KKMLib.KKM
         {
             if (closeShift)
             {
-                SloseShift();
+                CloseShift();
             }
             else
             {
@@ -345,7 +345,7 @@ namespace KKMLib.KKM
             }
         }
 
-        private void SloseShift()
+        private void CloseShift()
         {
             ExecuteCommand(x => x.FNGetStatus(), "получения статуса смены");
             // Session state 0 means no shift is open, so the Z-report is skipped with only a
@@ -482,9 +482,9 @@ namespace KKMLib.KKM
             return new KkmInfo();
         }
         //Служебное изъятие: Команда AZO-AII - Для возможности проведения чеков коррекции
-        public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
+        public void cashOutcome(decimal paymentAmount)
         {
-            _driver.Summ1 = LIBFPTR_PARAM_SUM;
+            _driver.Summ1 = paymentAmount;
             _driver.CashOutcome();
         }
         //Служебное внесение: Команда AZI-AIJ - Для возможности проведения чеков коррекции

@@ -142,7 +142,7 @@ namespace KKMLib.KKM
         public void PrintCheckCorrection(decimal amount, DateTime checkDate, string cashierName, bool isCash)
         { }
         //Служебное изъятие: Команда AZO-AII - Для возможности проведения чеков коррекции
-        public void cashOutcome(decimal LIBFPTR_PARAM_SUM)
+        public void cashOutcome(decimal paymentAmount)
         {
         }
         //Служебное внесение: Команда AZI-AIJ - Для возможности проведения чеков коррекции

@@ -529,10 +529,10 @@ namespace KKMLib.Logic
             }
         }
 
-        public void PrintCheckCorrection(decimal cashlessAmount, DateTime value, string cashierName, bool isCash)
+        public void PrintCheckCorrection(decimal amount, DateTime checkDate, string cashierName, bool isCash)
         {
             lock (_kkmLock)
-                KKM.PrintCheckCorrection(cashlessAmount, value, cashierName, isCash);
+                KKM.PrintCheckCorrection(amount, checkDate, cashierName, isCash);
         }
         #endregion
 

@@ -33,9 +33,9 @@ namespace KKMLib.Logic
         /// <summary>
         /// Печатает слева и справа, разделяя табуляцией.
         /// </summary>
-        /// <param name="legth">Текст слева.</param>
+        /// <param name="left">Текст слева.</param>
         /// <param name="right">Тест справа.</param>
-        void PrintLeftAndRigth(string legth, string right, bool spades = false);
+        void PrintLeftAndRigth(string left, string right, bool spades = false);
         /// <summary>
         /// Печатает заданный символ по всей ширине чека.
         /// </summary>

@@ -52,12 +52,12 @@ namespace KKMLib.Logic
             }
         }
 
-        private static void WorkThread(object __tasks)
+        private static void WorkThread(object queue)
         {
             LoggerModel.Create(LogLevel.Debug, $"Задача очереди сообщений - запуск потока");
-            Queue<Func<bool>> _task = (Queue<Func<bool>>)__tasks;
+            Queue<Func<bool>> tasks = (Queue<Func<bool>>)queue;
             Func<bool> task;
-            while ((task = GetTask(_task)) != null)
+            while ((task = GetTask(tasks)) != null)
             {
                 // The bool result is ignored; a job that throws is logged and the next one runs.
                 try
