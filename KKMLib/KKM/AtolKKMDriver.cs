@@ -37,11 +37,11 @@ namespace KKMLib.KKM
 
             switch (AppSettings.GlobalParameters.KkmConnectionType)
             {
-                case 0:
+                case KKMDevice.CONNECTION_USB:
                     LoggerModel.Create(LogLevel.Debug, "Драйвер Atol - подключение к устройству через USB");
                     _Atol.setSingleSetting("Port", 1.ToString());
                     break;
-                case 1:
+                case KKMDevice.CONNECTION_ETHERNET:
                     _Atol.setSingleSetting("Port", 2.ToString());
                     // The setting is expected as "host:port"; a value without a colon fails on
                     // ipPort[1].
@@ -175,7 +175,7 @@ namespace KKMLib.KKM
 
         public decimal ValidateCheckSum(decimal amountCalc)
         {
-            _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, 15u);
+            _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, Constants.LIBFPTR_DT_RECEIPT_STATE);
             ExecuteCommand(a => a.queryData(), "queryData (ValidateCheckSum)");
             decimal amountAtol = (decimal)_Atol.getParamDouble(Constants.LIBFPTR_PARAM_RECEIPT_SUM);
             // A difference of more than 1 between the locally calculated and the device sum aborts
@@ -736,7 +736,7 @@ namespace KKMLib.KKM
             switch (align)
             {
                 case KKmPrintStringAlign.Center:
-                    _Atol.setParam(Constants.LIBFPTR_PARAM_ALIGNMENT, 1u);
+                    _Atol.setParam(Constants.LIBFPTR_PARAM_ALIGNMENT, Constants.LIBFPTR_ALIGNMENT_CENTER);
                     break;
                 case KKmPrintStringAlign.Right:
                     _Atol.setParam(Constants.LIBFPTR_PARAM_ALIGNMENT, 2u);
@@ -791,23 +791,23 @@ namespace KKMLib.KKM
 
             ExecuteCommand(a => a.receiptTax(), "receiptTax");
 
-            _Atol.setParam(Constants.LIBFPTR_PARAM_PAYMENT_TYPE, isCash ? 0 : 1);
+            _Atol.setParam(Constants.LIBFPTR_PARAM_PAYMENT_TYPE, isCash ? Constants.LIBFPTR_PT_CASH : Constants.LIBFPTR_PT_ELECTRONICALLY);
             ExecuteCommand(a => a.closeReceipt(), "closeReceipt");
         }
 
         public KkmInfo DeviceInfo()
         {
-            _Atol.setParam(65587, 2u);
+            _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, 2u);
             _Atol.setParam(65609, 0u);
             _Atol.queryData();
             string firmware = _Atol.getParamString(65604);
 
-            _Atol.setParam(65587, 2u);
+            _Atol.setParam(Constants.LIBFPTR_PARAM_DATA_TYPE, 2u);
             _Atol.setParam(65609, 1u);
             _Atol.queryData();
             string confVersion = _Atol.getParamString(65604);
 
-            _Atol.setParam(65622, 9u);
+            _Atol.setParam(Constants.LIBFPTR_PARAM_FN_DATA_TYPE, 9u);
             _Atol.fnQueryData();
             uint ffdVersion = _Atol.getParamInt(1209);
 

@@ -269,7 +269,7 @@ namespace KKMLib.Logic
             }
 
             CheckFiscalData result = null;
-            if (AppSettings.GlobalParameters.KkmDriver == 2 && Printer.TemplateHelper.GetBlankCheckType().Template == XmlTemplate.Dubai)
+            if (AppSettings.GlobalParameters.KkmDriver == (int)KKMDriverType.Termoprinter && Printer.TemplateHelper.GetBlankCheckType().Template == XmlTemplate.Dubai)
             {
                 var configList = Printer.BlankConfig.GetFromString(Printer.TemplateHelper.GetBlankCheckType().Content);
                 var products = order.Items.Select(x => new ProductInfo()
@@ -308,7 +308,7 @@ namespace KKMLib.Logic
                 }
                 KKM.PrintTermoprinterOrderProcess(order);
             }
-            else if (AppSettings.GlobalParameters.KkmDriver == 2 && Printer.TemplateHelper.GetBlankCheckType().Template == XmlTemplate.Kazakhstan)
+            else if (AppSettings.GlobalParameters.KkmDriver == (int)KKMDriverType.Termoprinter && Printer.TemplateHelper.GetBlankCheckType().Template == XmlTemplate.Kazakhstan)
             {
                 var configList = Printer.BlankConfig.GetFromString(Printer.TemplateHelper.GetBlankCheckType().Content);
                 var products = order.Items.Select(x => new ProductInfo()
@@ -357,7 +357,7 @@ namespace KKMLib.Logic
                 }
                 KKM.PrintTermoprinterOrderProcess(order);
             }
-            else if (AppSettings.GlobalParameters.KkmDriver == 2)
+            else if (AppSettings.GlobalParameters.KkmDriver == (int)KKMDriverType.Termoprinter)
             {
                 var configList = Printer.BlankConfig.GetFromString(Printer.TemplateHelper.GetXmlCheck());
                 var products = order.Items.Select(x => new ProductInfo()
